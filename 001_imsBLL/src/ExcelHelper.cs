@@ -69,7 +69,7 @@ namespace ims.BLL
                     xmlcol.SetAttribute("AutoFitWidth", urnSheet, "1");
                     // Attachment and Picture columns get a fixed width of 155 here, so their
                     // getMinWidth value of 120 matters only for the blank import sheet.
-                    if (f.DataType == DataType.Picture || f.DataType == DataType.Attachment)
+                    if (f.DataType == DataType.图片 || f.DataType == DataType.文件)
                         xmlcol.SetAttribute("Width", urnSheet, "155");
                     else
                     {
@@ -82,8 +82,8 @@ namespace ims.BLL
 
                     // && binds tighter than ||. So a Char field is left-aligned only when it uses
                     // the editor or is longer than 12, while the other listed types always are.
-                    if (f.DataType == DataType.Char && (f.EnEditor || f.ContentLen > 12) ||
-                        f.DataType == DataType.OleContainer || f.DataType == DataType.MultiChoice || f.DataType == DataType.Attachment || f.DataType == DataType.Picture)
+                    if (f.DataType == DataType.文本 && (f.EnEditor || f.ContentLen > 12) ||
+                        f.DataType == DataType.特殊文本 || f.DataType == DataType.多选列表 || f.DataType == DataType.文件 || f.DataType == DataType.图片)
                         xmlcol.SetAttribute("StyleID", urnSheet, "Left");
                     else if (ims.DAL.Field.getDbtype(f) == DbType.DateTime)
                         xmlcol.SetAttribute("StyleID", urnSheet, f.DateTimeType.ToString());
@@ -207,9 +207,9 @@ namespace ims.BLL
                 //单结构数据时，隐藏字段有效
                 if (tid_objItems.Count == 1 && hiddenCols.Count > 0)
                     fields.RemoveAll(f => hiddenCols.Contains(f.FieldName));
-                bool enSecLevel = !hiddenCols.Contains(BaseAttribute.SecLevel.ToString());
-                bool enLastMender = !hiddenCols.Contains(BaseAttribute.LastMender.ToString());
-                bool enLastModified = !hiddenCols.Contains(BaseAttribute.LastModified.ToString());
+                bool enSecLevel = !hiddenCols.Contains(BaseAttribute.保密级别.ToString());
+                bool enLastMender = !hiddenCols.Contains(BaseAttribute.最后修改人员.ToString());
+                bool enLastModified = !hiddenCols.Contains(BaseAttribute.息录时间.ToString());
                 Field.SortFields(fields, LayoutType.Seperated);
 
                 for (int i = 0; i < loops; i++)
@@ -231,7 +231,7 @@ namespace ims.BLL
 
                         XmlElement xmlcol = xmldoc.CreateElement("Column");
                         xmlcol.SetAttribute("AutoFitWidth", urnSheet, "1");
-                        if (f.DataType == DataType.Picture || f.DataType == DataType.Attachment)
+                        if (f.DataType == DataType.图片 || f.DataType == DataType.文件)
                             xmlcol.SetAttribute("Width", urnSheet, "155");
                         else
                         {
@@ -239,8 +239,8 @@ namespace ims.BLL
                             colWidth = Math.Max(colWidth, getMinWidth(f));
                             xmlcol.SetAttribute("Width", urnSheet, ((int)(colWidth / 1.33 + 4)).ToString());
                         }
-                        if(f.DataType == DataType.Char && (f.EnEditor || f.ContentLen > 12) || 
-                            f.DataType == DataType.OleContainer || f.DataType == DataType.MultiChoice || f.DataType == DataType.Attachment || f.DataType == DataType.Picture)
+                        if(f.DataType == DataType.文本 && (f.EnEditor || f.ContentLen > 12) || 
+                            f.DataType == DataType.特殊文本 || f.DataType == DataType.多选列表 || f.DataType == DataType.文件 || f.DataType == DataType.图片)
                             xmlcol.SetAttribute("StyleID", urnSheet, "Left");
                         else if (ims.DAL.Field.getDbtype(f) == DbType.DateTime)
                             xmlcol.SetAttribute("StyleID", urnSheet, f.DateTimeType.ToString());
@@ -358,7 +358,7 @@ namespace ims.BLL
                     // and the files. Level 1 favours speed over size.
                     zipStream.SetLevel(1);
                     FileStream fileStream = null;
-                    ICSharpCode.SharpZipLib.Checksums.Crc32 crc32 = new ICSharpCode.SharpZipLib.Checksums.Crc32();
+                    ICSharpCode.SharpZipLib.Checksum.Crc32 crc32 = new ICSharpCode.SharpZipLib.Checksum.Crc32();
 
                     fileStream = File.OpenRead(xlsPath);
                     Byte[] buffer = new Byte[fileStream.Length];
@@ -435,7 +435,7 @@ namespace ims.BLL
             string xlsPath = HttpContext.Current.Server.MapPath("~/App_Data") + "\\Temp\\" + name + ".xls";
 
             List<ims.Model.Field> fields = ims.DAL.Field.getFields(tid, false, false);
-            fields.RemoveAll(f => f.IsDynamicType || f.DataType == DataType.Spread || f.DataType == DataType.Formula);
+            fields.RemoveAll(f => f.IsDynamicType || f.DataType == DataType.自动编号 || f.DataType == DataType.变量);
             Field.SortFields(fields, LayoutType.Seperated);
 
             XmlElement xmlst = xmldoc.CreateElement("Worksheet");
@@ -456,8 +456,8 @@ namespace ims.BLL
                 XmlElement xmlcol = xmldoc.CreateElement("Column");
                 xmlcol.SetAttribute("AutoFitWidth", urnSheet, "1");
                 xmlcol.SetAttribute("Width", urnSheet, ((int)(colWidth / 1.33 + 4)).ToString());
-                if (f.DataType == DataType.Char && (f.EnEditor || f.ContentLen > 12) ||
-                    f.DataType == DataType.OleContainer || f.DataType == DataType.MultiChoice || f.DataType == DataType.Attachment || f.DataType == DataType.Picture)
+                if (f.DataType == DataType.文本 && (f.EnEditor || f.ContentLen > 12) ||
+                    f.DataType == DataType.特殊文本 || f.DataType == DataType.多选列表 || f.DataType == DataType.文件 || f.DataType == DataType.图片)
                     xmlcol.SetAttribute("StyleID", urnSheet, "Left");
                 else if (ims.DAL.Field.getDbtype(f) == DbType.DateTime)
                     xmlcol.SetAttribute("StyleID", urnSheet, f.DateTimeType.ToString());
@@ -604,17 +604,17 @@ namespace ims.BLL
             {
                 switch (f.DataType)
                 {
-                    case DataType.Char:
-                    case DataType.Url:
-                    case DataType.OleContainer:
-                    case DataType.Spread:
-                    case DataType.Rtf:
+                    case DataType.文本:
+                    case DataType.超链接:
+                    case DataType.特殊文本:
+                    case DataType.自动编号:
+                    case DataType.单选列表:
                         strValue = (string)value;
                         break;
-                    case DataType.Float:
-                    case DataType.IntR:
+                    case DataType.数字:
+                    case DataType.公式:
                         //浮点数在数据库中存储的类型为DbType.Double；整型存储为DbType.Double、DbType.DateTime、DbType.Boolean
-                        System.Data.DbType dbType = (DataType.Float == f.DataType) ? System.Data.DbType.Double : (System.Data.DbType)f.Argument;
+                        System.Data.DbType dbType = (DataType.数字 == f.DataType) ? System.Data.DbType.Double : (System.Data.DbType)f.Argument;
                         if (dbType == System.Data.DbType.Double)//如果是存储为DbType.Double
                         {
                             strType = "Number";
@@ -631,25 +631,25 @@ namespace ims.BLL
                         else
                             strValue = (string)value;
                         break;
-                    case DataType.DateTime:
+                    case DataType.日期时间:
                         strType = "DateTime";
                         DateTime dtVal = (DateTime)value;
                         strValue = dtVal.ToString("yyyy-MM-ddTHH:mm:ss");
                         break;
-                    case DataType.MultiChoice:
+                    case DataType.多选列表:
                         // For example, "|A|B|" becomes "A、B".
                         strValue = ((string)value).Trim(new char[] { '|' }).Replace('|', '、');
                         break;
-                    case DataType.Boolean:
+                    case DataType.是否:
                         strValue = (bool)value ? "是" : "否";
                         break;
-                    case DataType.QuoteItem:
+                    case DataType.查询:
                         // The cell is written from the merged query-source field, and it never
                         // links files.
                         AppendCell(xmldoc, xmlrw, urnSpreadsheet, Field.MergeQuerySource(f), value);
                         return null;
-                    case DataType.Attachment:
-                    case DataType.Picture:
+                    case DataType.文件:
+                    case DataType.图片:
                         // The value is a '|'-separated list of "shown#stored" pairs. Entries with
                         // fewer than two parts are skipped. For example,
                         // "a.doc#123.doc|b.jpg#456.jpg" becomes the cell text
@@ -667,7 +667,7 @@ namespace ims.BLL
                             strValue += fileInfo[0] + "（" + fileInfo[1] + "）";
                             if (string.IsNullOrEmpty(link_href))
                                 link_href = "..\\Files\\" + fileInfo[1];
-                            link_names.Add(new KeyValuePair<bool, string>(f.DataType == DataType.Picture, fileInfo[1]));
+                            link_names.Add(new KeyValuePair<bool, string>(f.DataType == DataType.图片, fileInfo[1]));
                         }
                         // If no entry had both parts, there is no link. The method then falls
                         // through and writes a plain empty String cell, returning null.
@@ -677,7 +677,7 @@ namespace ims.BLL
                             return link_names;
                         }
                         break;
-                    case DataType.Formula:
+                    case DataType.变量:
                         if (value is DateTime)
                         {
                             strType = "DateTime";
@@ -687,16 +687,16 @@ namespace ims.BLL
                         else
                             strValue = (string)value;
                         break;
-                    case DataType.Select:
+                    case DataType.属性:
                         // For Select fields, Argument names the base attribute being shown.
                         switch ((BaseAttribute)f.Argument)
                         {
-                            case BaseAttribute.LastModified:
+                            case BaseAttribute.息录时间:
                                 strType = "DateTime";
                                 strValue = ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss");
                                 break;
-                            case BaseAttribute.SecLevel:
-                            case BaseAttribute.DirItem:
+                            case BaseAttribute.保密级别:
+                            case BaseAttribute.对象ID:
                                 strType = "Number";
                                 strValue = value.ToString();
                                 break;
@@ -749,9 +749,9 @@ namespace ims.BLL
                     return 116;
                 return 104;
             }
-            if (f.DataType == DataType.Char && (f.EnEditor || f.ContentLen > 12))
+            if (f.DataType == DataType.文本 && (f.EnEditor || f.ContentLen > 12))
                 return 135;
-            else if (f.DataType == DataType.OleContainer || f.DataType == DataType.Attachment || f.DataType == DataType.Picture)
+            else if (f.DataType == DataType.特殊文本 || f.DataType == DataType.文件 || f.DataType == DataType.图片)
                 return 120;
             return 66;
         }

@@ -84,8 +84,8 @@ namespace ims.BLL
                     identString = getValueString(fld, objItem.Data[fld]);
 
                     fld = ims.DAL.Field.getRealField(fld);
-                    bool longContentField = fld.DataType == DataType.String && fld.EnEditor
-                        || fld.DataType == DataType.HyperLink;
+                    bool longContentField = fld.DataType == DataType.文本 && fld.EnEditor
+                        || fld.DataType == DataType.超链接;
                     if (longContentField)
                     {
                         string clearedContent = funcs.ClearHtmlTages(identString, false);
@@ -98,7 +98,7 @@ namespace ims.BLL
                     else
                         identString = funcs.TrimStr(identString, 50);
                 }
-                else if (fld.DataType == DataType.BaseAttribute)
+                else if (fld.DataType == DataType.属性)
                 {
                     object value = ims.DAL.ObjItem.getAttrValue(objItem, (BaseAttribute)fld.Argument);
                     return getValueString(fld, value);
@@ -128,14 +128,14 @@ namespace ims.BLL
 
             switch (f.DataType)
             {
-                case DataType.String:
-                case DataType.SingleSelection:
-                case DataType.RelatedPictures:
-                case DataType.LargeText:
+                case DataType.文本:
+                case DataType.单选列表:
+                case DataType.自动编号:
+                case DataType.特殊文本:
                     return (string)value;
-                case DataType.Number:
-                case DataType.DynNumber:
-                    DbType argument = f.DataType == DataType.Number ? DbType.Double : (DbType)f.Argument;
+                case DataType.数字:
+                case DataType.公式:
+                    DbType argument = f.DataType == DataType.数字 ? DbType.Double : (DbType)f.Argument;
                     switch (argument)
                     {
                         case DbType.Double:
@@ -154,17 +154,17 @@ namespace ims.BLL
                                 return "是";
                     }
                     return (string)value;
-                case DataType.Date:
+                case DataType.日期时间:
                     return Comm.getDateTimeString((DateTime)value, f.DateTimeType);
-                case DataType.MultiSelection:
+                case DataType.多选列表:
                     return ((string)value).Trim('|').Replace('|', '、');
-                case DataType.YesOrNo:
+                case DataType.是否:
                     if (!(bool)value)
                         return "否";
                     else
                         return "是";
-                case DataType.Pictures:
-                case DataType.Files:
+                case DataType.图片:
+                case DataType.文件:
                     valueString = new StringBuilder();
 
                     foreach (string s in funcs.SplitStringAsList((string)value, new char[] { '|' }, false))
@@ -176,9 +176,9 @@ namespace ims.BLL
                     }
 
                     return valueString.ToString().TrimEnd('、');
-                case DataType.Aggregation:
+                case DataType.查询:
                     return getValueString(Field.MergeQuerySource(f), value);
-                case DataType.HyperLink:
+                case DataType.超链接:
                     string[] values = ((string)value).Split('|');
                     string srcFld = values[0];
                     string linkFile = srcFld;
@@ -187,20 +187,20 @@ namespace ims.BLL
 
                     return "<a href=\"" + HttpUtility.HtmlAttributeEncode(linkFile) + "\" target='_blank'>"
                         + HttpUtility.HtmlEncode(values.Length > 1 && values[1] != "" ? values[1] : values[0]) + "</a>";
-                case DataType.DynText:
+                case DataType.变量:
                     if (value is DateTime)
-                        return Comm.getDateTimeString((DateTime)value, DateTimeType.DateAndTime);
+                        return Comm.getDateTimeString((DateTime)value, DateTimeType.Minute);
                     else
                         return (string)value;
-                case DataType.BaseAttribute:
+                case DataType.属性:
                     BaseAttribute bf = (BaseAttribute)f.Argument;
                     switch (bf)
                     {
-                        case BaseAttribute.editTime:
+                        case BaseAttribute.息录时间:
                             return Comm.getDateTimeString((DateTime)value, f.DateTimeType);
-                        case BaseAttribute.level:
+                        case BaseAttribute.保密级别:
                             return "<img src='images/sec" + Convert.ToByte(value) + ".gif' />";
-                        case BaseAttribute.writeAttempt:
+                        case BaseAttribute.对象ID:
                             return value.ToString();
                         default:
                             return (string)value;
@@ -235,12 +235,12 @@ namespace ims.BLL
             bool b;
             switch (fld1.DataType)
             {
-                case DataType.String:
+                case DataType.文本:
                     if (newIden.Length > fld1.ContentLen && fld1.ContentLen > 0)
                         throw new Exception("不允许超过" + fld1.ContentLen + "个字符！");
                     v = newIden;
                     break;
-                case DataType.Number:
+                case DataType.数字:
                     u = ims.DAL.Field.getUnit(fld1);
                     if (newIden.EndsWith(u))
                         newIden = newIden.Substring(0, newIden.Length - u.Length).Trim();
@@ -254,27 +254,27 @@ namespace ims.BLL
                         throw new Exception("输入无效！仅接受有效的数字值。");
                     }
                     break;
-                case DataType.Date:
+                case DataType.日期时间:
                     try
                     {
                         v = DateTime.Parse(newIden);
                     }
                     catch
                     {
-                        throw new Exception("输入无效！仅接受有效的日期" + (fld1.DateTimeType == DateTimeType.D ? "" : "和时间") + "类型值。");
+                        throw new Exception("输入无效！仅接受有效的日期" + (fld1.DateTimeType == DateTimeType.Day ? "" : "和时间") + "类型值。");
                     }
                     break;
-                case DataType.YesOrNo:
+                case DataType.是否:
                     funcs.TryParseBool(newIden, out b);
                     v = b;
                     break;
-                case DataType.SingleSelection:
+                case DataType.单选列表:
                     if (fld1.Options.Contains(newIden))
                         v = newIden;
                     else
                         throw new Exception("指定的值不在预设的选项范围内！");
                     break;
-                case DataType.MultiSelection:
+                case DataType.多选列表:
                     List<string> toAdd = funcs.SplitStringAsList(newIden, new char[] { '、', ',' }, false);
 
                     foreach (string opt in toAdd)
@@ -515,7 +515,7 @@ namespace ims.BLL
             if (objItem.DirId == tarDirID)
             {
                 ims.Model.Field fld = ims.DAL.Field.getField(templet.ID, templet.FirstIdenField);
-                if (fld != null && fld.DataType == DataType.String)
+                if (fld != null && fld.DataType == DataType.文本)
                 {
                     string iden = string.Empty;
                     if (objItem.Data.ContainsKey(fld) && ims.DAL.Power.IsReadableField(fld))
@@ -561,7 +561,7 @@ namespace ims.BLL
             if (!ims.DAL.Power.AllowAddData(objItem.TempletId, true))
                 throw new Exception("没有权限！");
 
-            if(!ims.DAL.Power.chkDirPower(tarDirID, OperatePower.Append))
+            if(!ims.DAL.Power.chkDirPower(tarDirID, OperatePower.Add))
                 throw new Exception("没有权限！");
             
             objItem.DirId = tarDirID;
@@ -630,7 +630,7 @@ namespace ims.BLL
 
             List<ims.Model.Field> fields = new List<ims.Model.Field>(objItem.Data.Count);
             foreach (ims.Model.Field fld in objItem.Data.Keys)
-                if (fld.PreView && fld.DataType != DataType.Pictures && ims.DAL.Power.IsReadableField(fld, tPower))
+                if (fld.PreView && fld.DataType != DataType.图片 && ims.DAL.Power.IsReadableField(fld, tPower))
                     fields.Add(fld);
 
             Field.SortFields(fields, LayoutType.OnlyVisible);
@@ -640,14 +640,14 @@ namespace ims.BLL
                 field = getValueString(fld, objItem.Data[fld]).Trim();
                 if (!string.IsNullOrEmpty(field) || showBlankField)
                 {
-                    bool isLongStr = fld.DataType == DataType.String 
+                    bool isLongStr = fld.DataType == DataType.文本 
                         && fld.EnEditor
                         && field.Length > 200;
 
-                    if (!isLongStr && fld.DataType == DataType.Aggregation)
+                    if (!isLongStr && fld.DataType == DataType.查询)
                     {
                         ims.Model.Field f = ims.DAL.Field.getQuerySrcField(fld.Query.Value);
-                        isLongStr = f.DataType == DataType.String
+                        isLongStr = f.DataType == DataType.文本
                             && f.EnEditor
                             && field.Length > 200;
                     }
@@ -655,7 +655,7 @@ namespace ims.BLL
                     if (isLongStr)
                         overView.Append(fld.Name + "：" + funcs.TrimStr(funcs.ClearHtmlTages(field, false), 100) + "<br />");
                     else
-                        overView.Append(fld.Name + "：" + (fld.DataType == DataType.String && fld.EnEditor ? field : funcs.TrimStr(field, 100)) + "<br />");
+                        overView.Append(fld.Name + "：" + (fld.DataType == DataType.文本 && fld.EnEditor ? field : funcs.TrimStr(field, 100)) + "<br />");
                 }
             }
             return funcs.TrimEnd(overView.ToString(),"<br />");
@@ -705,7 +705,7 @@ namespace ims.BLL
 
                 if (allowHTML)
                 {
-                    if (fld.DataType == DataType.String && fld.EnEditor)
+                    if (fld.DataType == DataType.文本 && fld.EnEditor)
                     {
                         string str = funcs.ClearHtmlTages(strTemp, false);
                         int strLen = (funcs.CountCharsAsCHS(str) + funcs.CountCharsAsCHS(fld.Name));
@@ -729,7 +729,7 @@ namespace ims.BLL
                             charCount += funcs.CountCharsAsCHS(strTemp + fld.Name) + 1;
                         }
                     }
-                    else if (fld.DataType == DataType.Files || fld.DataType == DataType.Pictures)
+                    else if (fld.DataType == DataType.文件 || fld.DataType == DataType.图片)
                     {
                         strTemp = (string)objItem.Data[fld];
 
@@ -745,7 +745,7 @@ namespace ims.BLL
                                 continue;
 
                             curDes.Append("<a href=\""
-                                + HttpUtility.HtmlAttributeEncode((fld.DataType == DataType.Pictures ? "UploadPicts" : "UploadFiles")
+                                + HttpUtility.HtmlAttributeEncode((fld.DataType == DataType.图片 ? "UploadPicts" : "UploadFiles")
                                 + "/" + ims.DAL.Comm.Vars.DatabaseType + "/" + sVals[1]) + "\" target='_blank'>" + HttpUtility.HtmlEncode(sVals[0]) + @"</a>");
                             curDes.Append((i < sValList.Count - 1 ? "、" : " "));
                             charCount += funcs.CountCharsAsCHS(sVals[0]) + 1;
@@ -754,7 +754,7 @@ namespace ims.BLL
                                 break;
                         }
                     }
-                    else if (fld.DataType == DataType.HyperLink)
+                    else if (fld.DataType == DataType.超链接)
                     {
                         curDes.Append(fld.Name + ":" + strTemp + " ");
                         charCount += funcs.CountCharsAsCHS(funcs.ClearHtmlTages(strTemp, false) + fld.Name) + 1;
@@ -773,13 +773,13 @@ namespace ims.BLL
                 else
                 {
 
-                    if (fld.DataType == DataType.Files || fld.DataType == DataType.Pictures)
+                    if (fld.DataType == DataType.文件 || fld.DataType == DataType.图片)
                         continue;
 
-                    if (fld.DataType == DataType.String && fld.EnEditor)
+                    if (fld.DataType == DataType.文本 && fld.EnEditor)
                         strTemp = funcs.ClearHtmlTages(strTemp, false);
 
-                    if (fld.DataType == DataType.HyperLink)
+                    if (fld.DataType == DataType.超链接)
                     {
                         curDes.Append(fld.Name + ":" + strTemp + " ");
                         strTemp = funcs.ClearHtmlTages(strTemp, false);
@@ -910,7 +910,7 @@ namespace ims.BLL
                                     fc.Operator = cond.Operator;
 
                                     ims.Model.Field fld = ims.DAL.Field.getField(tempTemplet.ID, cond.SourceField);
-                                    if (fld != null && fld.DataType == DataType.YesOrNo)
+                                    if (fld != null && fld.DataType == DataType.是否)
                                     {
                                         bool bl;
                                         bool.TryParse(cond.CondValue, out bl);
@@ -1387,7 +1387,7 @@ namespace ims.BLL
         #region update field
         public static void Update(ims.Model.Field f, object value, int rid)
         {
-            if (f.IsDynamicType || f.DataType == DataType.RelatedPictures || f.DataType == DataType.DynText)
+            if (f.IsDynamicType || f.DataType == DataType.自动编号 || f.DataType == DataType.变量)
                 throw new Exception("不允许编辑的字段类型！");
 
             TempletPower tPower = ims.DAL.Power.getTempletPower(f.TempletId);

@@ -7,13 +7,14 @@ using System.Data.SqlClient;
 using System.Data.OleDb;
 using System.Web;
 using System.Web.Security;
+using System.Web.UI.WebControls;
 using ims.Common;
 using ims.Model;
 using ims.DAL;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 namespace ims.BLL
 {
@@ -249,7 +250,7 @@ namespace ims.BLL
         public static Model.Field getPreviewField(int tid)
         {
             var fs = ims.DAL.Field.getFields(tid, true, true);
-            fs.RemoveAll(f => !f.PreView || DAL.Field.getDataType(f) != DataType.MyBlob || !Power.IsReadableField(f));
+            fs.RemoveAll(f => !f.PreView || DAL.Field.getDataType(f) != DataType.图片 || !Power.IsReadableField(f));
 
             switch (fs.Count)
             {
@@ -429,7 +430,7 @@ namespace ims.BLL
                 // name. Links to other templates' tables are left as they are.
                 if (tableNameChanged)//关联模板字段涉及到关联模板名
                 {
-                    if (f.DataType == DataType.MyLink && f.Query != null && f.Query.Value.TempletTable == t.TableName)
+                    if (f.DataType == DataType.查询 && f.Query != null && f.Query.Value.TempletTable == t.TableName)
                     {
                         // Query, InnerLink and AutoComplete are nullable structs, so the value is
                         // copied, changed and assigned back. Changing f.Query.Value in place would
@@ -452,13 +453,13 @@ namespace ims.BLL
                     }
                 }
 
-                if (f.DataType == DataType.MyNumber && f.Argument == null)
+                if (f.DataType == DataType.数字 && f.Argument == null)
                     f.Argument = System.Data.DbType.Double;//5.0版后已弃用v5i_MyNumber字段的Argument设定，故此修改默认值否则后面AddField时报错
 
 
                 // When restoring, the stored ContentLen of Symbol fields is kept; otherwise it is
                 // reset to -1.
-                if (f.DataType == DataType.Symbol && !forRestore)
+                if (f.DataType == DataType.自动编号 && !forRestore)
                     f.ContentLen = -1;
 
                 Field.addField(f, newTempletId, true);

@@ -5,6 +5,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.Web.Profile;
+using System.Configuration;
 using ims.web;
 using ims.Model;
 using System.Collections.Generic;
@@ -14,6 +15,7 @@ using System.Collections.Generic;
 /// configuration, or GetPropertyValue throws.
 /// </summary>
 public class ProfileCommon : System.Web.Profile.ProfileBase {
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true), DefaultSettingValue("")]
 	public virtual ims.web.SearchProfile SearchProfile {
 		get {
 			// The cast requires the stored value to be of this type. A value of another type
@@ -24,6 +26,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("SearchProfile", value);
 		}
 	}
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true), DefaultSettingValue("")]
 	public virtual ims.Model.InfoListSetting InfoListSetting {
 		get {
 			return ((ims.Model.InfoListSetting)(base.GetPropertyValue("InfoListSetting")));
@@ -32,6 +35,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("InfoListSetting", value);
 		}
 	}
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true)]
 	public virtual ims.Model.getData_setting DataReadingSetting {
 		get {
 			return ((ims.Model.getData_setting)(base.GetPropertyValue("DataReadingSetting")));
@@ -40,6 +44,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("DataReadingSetting", value);
 		}
 	}
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true), DefaultSettingValue("")]
 	public virtual ims.Model.Cart ShoppingCart {
 		get {
 			return ((ims.Model.Cart)(base.GetPropertyValue("ShoppingCart")));
@@ -48,6 +53,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("ShoppingCart", value);
 		}
 	}
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true), DefaultSettingValue("")]
 	public virtual ims.Model.DirOrders DirOrders {
 		get {
 			return ((ims.Model.DirOrders)(base.GetPropertyValue("DirOrders")));
@@ -56,6 +62,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("DirOrders", value);
 		}
 	}
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true), DefaultSettingValue("")]
 	public virtual ims.web.CommProfile CommProfile {
 		get {
 			return ((ims.web.CommProfile)(base.GetPropertyValue("CommProfile")));
@@ -64,6 +71,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("CommProfile", value);
 		}
 	}
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true), DefaultSettingValue("")]
 	public virtual List<ims.Model.Shortcut> MyShortcuts {
 		get {
 			return ((List<ims.Model.Shortcut>)(base.GetPropertyValue("MyShortcuts")));
@@ -72,6 +80,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("MyShortcuts", value);
 		}
 	}
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true), DefaultSettingValue("")]
 	public virtual ims.Model.PopHelper PopHelper {
 		get {
 			return ((ims.Model.PopHelper)(base.GetPropertyValue("PopHelper")));
@@ -80,6 +89,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("PopHelper", value);
 		}
 	}
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true), DefaultSettingValue("")]
 	public virtual ims.Model.TempletOrders TempletOrders {
 		get {
 			return ((ims.Model.TempletOrders)(base.GetPropertyValue("TempletOrders")));
@@ -92,6 +102,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 	/// The key is ObjIndex and the value is a string. Any stored value must be this exact
 	/// dictionary type for the cast to succeed.
 	/// </summary>
+	[SettingsSerializeAs(SettingsSerializeAs.Binary), SettingsAllowAnonymous(true), DefaultSettingValue("")]
 	public virtual Dictionary<ims.Model.ObjIndex, String> Favorites { //收藏夹
 		get {
 			return ((Dictionary<ims.Model.ObjIndex, String>)(base.GetPropertyValue("Favorites")));
@@ -100,6 +111,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("Favorites", value);
 		}
 	}
+	[SettingsAllowAnonymous(true)]
 	public virtual string Theme {
 		get {
 			return ((string)(base.GetPropertyValue("Theme")));

@@ -25,8 +25,8 @@ namespace ims.web
             RolePower = rp;
             // Counts as data admin when a system admin or when at least one templet grants
             // ViewData; template admin also accepts the create-templet right.
-            DataAdmin = rp.SysAdmin || BLL.Templet.getTemplets(Model.OperatePower.ViewData).Count > 0;
-            TempletAdmin = rp.SysAdmin || rp.EnCreatTemplet || BLL.Templet.getTemplets(Model.OperatePower.ManageTemplet).Count > 0;
+            DataAdmin = rp.SysAdmin || BLL.Templet.getTemplets(Model.OperatePower.Read).Count > 0;
+            TempletAdmin = rp.SysAdmin || rp.EnCreatTemplet || BLL.Templet.getTemplets(Model.OperatePower.Edit).Count > 0;
             AllowPopHelper = ((Model.PopHelper)(HttpContext.Current.Profile.GetPropertyValue("PopHelper"))).Enabled;
 
             setTheme();

@@ -425,7 +425,7 @@ namespace ims.web
                     case DataType.变量:
                         if (val is DateTime)
                         {
-                            re = ims.BLL.Comm.getDateTimeString((DateTime)val, DateTimeType.日期和时间);
+                            re = ims.BLL.Comm.getDateTimeString((DateTime)val, DateTimeType.Minute);
                         }
                         else
                         {
@@ -437,7 +437,7 @@ namespace ims.web
                         switch (ba)
                         {
                             case BaseAttribute.息录时间:
-                                re = ims.BLL.Comm.getDateTimeString((DateTime)val, DateTimeType.日期和时间);
+                                re = ims.BLL.Comm.getDateTimeString((DateTime)val, DateTimeType.Minute);
                                 break;
                             case BaseAttribute.息录人员:
                             case BaseAttribute.最后修改人员:
@@ -540,7 +540,7 @@ namespace ims.web
         {
             //目录提示
             StringBuilder ttip = new StringBuilder();
-            if (innerLink.Target == InnerLinkTarget.目录)
+            if (innerLink.Target == InnerLinkTarget.Directory)
             {
                 ims.Model.Dir d = ims.BLL.Dir.getDirById(innerLink.TargetDirID);
                 if (d != null)
@@ -655,7 +655,7 @@ namespace ims.web
         /// <param name="filename">客户端接收到的文件名</param>
         public static void ForDownload(object obj, string fileName)
         {
-            fileName = funcs.SpecificCharsProcess(fileName, funcs.SpecificCharsClass.文件夹或文件名, funcs.SpecificCharsProcessMode.替换);
+            fileName = funcs.SpecificCharsProcess(fileName, funcs.SpecificCharsClass.All, funcs.SpecificCharsProcessMode.Replace);
             fileName = HttpContext.Current.Server.UrlEncode(fileName);
             HttpResponse hr = HttpContext.Current.Response;
             hr.ClearContent();
@@ -719,11 +719,11 @@ namespace ims.web
         {
             switch (licenseType)
             {
-                case LicenseType.未注册: return "未注册";
-                case LicenseType.试用:
-                case LicenseType.标准:
-                case LicenseType.中文:
-                case LicenseType.英文: return "已注册";
+                case LicenseType.Free: return "未注册";
+                case LicenseType.Personal:
+                case LicenseType.Commercial:
+                case LicenseType.Network:
+                case LicenseType.DisguiseCracked: return "已注册";
                 default: throw new Exception("意外的许可类型！");
             }
         }
@@ -738,11 +738,11 @@ namespace ims.web
         {
             switch (setting.Way)
             {
-                case GettingDataWay.ObjItems:
+                case GettingDataWay.FromOneTemplet:
                     ims.BLL.ObjItem.GetObjIndexes(setting, true);
                     ToViewPage((int)setting.Argument);
                     break;
-                case GettingDataWay.Dir:
+                case GettingDataWay.FromOneDirectory:
                     ims.BLL.ObjItem.GetObjIndexes(setting, true);
                     if (setting.Filters == null || setting.Filters.Count == 0)
                     {
@@ -752,15 +752,15 @@ namespace ims.web
                     Filter df = setting.Filters[0];
                     ToViewPage(df.TempletID);
                     break;
-                case GettingDataWay.FilterName:
+                case GettingDataWay.FromOneFilterByNameInTemplet:
                     KeyValuePair<int, string> tidAndFilterName = (KeyValuePair<int, string>)setting.Argument;
                     HttpContext.Current.Response.Redirect("advSearch.aspx?tid=" + tidAndFilterName.Key
                             + "&mode=applyFilter&FilterName=" + HttpContext.Current.Server.UrlEncode(tidAndFilterName.Value));
                     break;
-                case GettingDataWay.SaveObj_AddObj_RefreshObj_ParseObj:
-                case GettingDataWay.RefreshObj_SearchObj:
-                case GettingDataWay.SearchObj_AndObj:
-                case GettingDataWay.SearchObj_AndData:
+                case GettingDataWay.FromOneFilter:
+                case GettingDataWay.FromInnerLink:
+                case GettingDataWay.FromCrossSearch:
+                case GettingDataWay.FromObjIndexes:
                     ims.BLL.ObjItem.GetObjIndexes(setting, true);
                     KeyValuePair<bool, int> ret = ims.BLL.ObjItem.InSameTemplet();
                     if (ret.Key)
@@ -769,7 +769,7 @@ namespace ims.web
                     }
                     else
                     {
-                        if (setting.Way == GettingDataWay.SearchObj_AndObj)
+                        if (setting.Way == GettingDataWay.FromCrossSearch)
                         {
                             ToViewPage(DataViews.Overview);
                         }
@@ -1133,7 +1133,7 @@ namespace ims.web
             }
             else if (srcId == "UserName")
             {
-                Dictionary<string, string> users = UserAndRole.getUsers();
+                Dictionary<string, string> users = ims.DAL.UserAndRole.getUsers();
                 StringCollection sc = new StringCollection();
                 if (Vars.EnRealName)
                 {
@@ -1339,7 +1339,7 @@ namespace ims.web
                     case "TID": int rid = objItem.TempletId; return rid.ToString();
                     case "ID": return objItem.ID.ToString();
                     case "BuildBy": return objItem.Builder;
-                    case "ModifiedAt": return ims.BLL.Comm.getDateTimeString(objItem.LastModified, DateTimeType.日期和时间);
+                    case "ModifiedAt": return ims.BLL.Comm.getDateTimeString(objItem.LastModified, DateTimeType.Minute);
                     case "ModifiedBy": return objItem.LastMender;
                     case "SecLevel": return objItem.SecLevel.ToString();
                     case "CurrentUser": return funcs.getCurrentUserName();
