@@ -57,6 +57,7 @@ public static class Web
         foreach (string file in Directory.GetFiles(bin))
             File.Copy(file, Path.Combine(Root, "bin", Path.GetFileName(file)));
         runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", Root);
+        runner.Process("login.aspx", null, null, null);
     }
 
     /// <summary>Runs body in a request of user; an exception inside fails the test with its text.</summary>
