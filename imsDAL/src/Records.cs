@@ -24,7 +24,7 @@ namespace ims.DAL
         {
             switch (t)
             {
-                case DbType.Double: return "REAL";
+                case DbType.Double: return "DOUBLE";
                 case DbType.DateTime: return "DATETIME";
                 case DbType.Boolean: return "BOOLEAN";
                 default: return "TEXT";
