@@ -3,7 +3,10 @@
     protected void Login_Click(object sender, EventArgs e)
     {
         if (Membership.ValidateUser(UserName.Text, Password.Text))
+        {
+            ims.web.comm.ClearPowerCache();     // the session's UserContext was built for the anonymous user
             FormsAuthentication.RedirectFromLoginPage(UserName.Text, false);
+        }
         else
             Message.Text = "用户名或密码错误！";
     }

@@ -57,7 +57,7 @@ public static class Web
         foreach (string file in Directory.GetFiles(bin))
             File.Copy(file, Path.Combine(Root, "bin", Path.GetFileName(file)));
         runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", Root);
-        runner.Process("login.aspx", null, null, null);
+        runner.Process("login.aspx", null, null, null, null);
     }
 
     /// <summary>Runs body in a request of user; an exception inside fails the test with its text.</summary>
@@ -83,7 +83,22 @@ public static class Web
     /// <summary>A whole request through the ASP.NET pipeline (pages, modules, handlers).</summary>
     public static Response Get(string url, string cookie = null, string referer = null, string postData = null)
     {
-        return Host.Process(url, cookie, referer, postData);
+        return Host.Process(url, cookie, referer, postData == null ? null : Encoding.UTF8.GetBytes(postData), "application/x-www-form-urlencoded");
+    }
+
+    public static Response Post(string url, byte[] body, string contentType, string cookie = null)
+    {
+        return Host.Process(url, cookie, null, body, contentType);
+    }
+
+    /// <summary>Signs in through login.aspx and returns the cookies to send with later requests.</summary>
+    public static string Login(string user, string password)
+    {
+        Response form = Get("login.aspx");
+        Func<string, string> hidden = name => HttpUtility.UrlEncode(System.Text.RegularExpressions.Regex.Match(form.Text, "id=\"" + name + "\" value=\"([^\"]*)\"").Groups[1].Value);
+        Response r = Get("login.aspx", null, null, "__VIEWSTATE=" + hidden("__VIEWSTATE") + "&__EVENTVALIDATION=" + hidden("__EVENTVALIDATION")
+            + "&UserName=" + user + "&Password=" + HttpUtility.UrlEncode(password) + "&LoginButton=x");
+        return string.Join("; ", Array.ConvertAll((r.Header("Set-Cookie") ?? "").Split('\n'), c => c.Split(';')[0]));
     }
 }
 
@@ -142,10 +157,10 @@ public class Runner : MarshalByRefObject
         return null;
     }
 
-    public Response Process(string url, string cookie, string referer, string postData)
+    public Response Process(string url, string cookie, string referer, byte[] body, string contentType)
     {
         string[] parts = url.Split(new[] { '?' }, 2);
-        Worker wr = new Worker(parts[0].TrimStart('/'), parts.Length > 1 ? parts[1] : "", cookie, referer, postData);
+        Worker wr = new Worker(parts[0].TrimStart('/'), parts.Length > 1 ? parts[1] : "", cookie, referer, body, contentType);
         HttpRuntime.ProcessRequest(wr);
         wr.Done.WaitOne(60000);
         return wr.Response;
@@ -171,7 +186,7 @@ public static class Http
     public static HttpContext Request(string pageAndQuery)
     {
         string[] parts = pageAndQuery.Split(new[] { '?' }, 2);
-        HttpContext ctx = new HttpContext(new Worker(parts[0], parts.Length > 1 ? parts[1] : "", null, null, null));
+        HttpContext ctx = new HttpContext(new Worker(parts[0], parts.Length > 1 ? parts[1] : "", null, null, null, null));
         ctx.User = new GenericPrincipal(new GenericIdentity(user ?? "", user == null ? "" : "Forms"), new string[0]);
         SessionStateUtility.AddHttpSessionStateToContext(ctx, session);
         HttpContext.Current = ctx;
@@ -198,18 +213,19 @@ public static class Http
 /// <summary>A worker request that captures the status, headers and bytes of the response.</summary>
 public class Worker : SimpleWorkerRequest
 {
-    private readonly string cookie, referer;
+    private readonly string cookie, referer, contentType;
     private readonly byte[] body;
     private readonly MemoryStream output = new MemoryStream();
     public readonly Response Response = new Response();
     public readonly ManualResetEvent Done = new ManualResetEvent(false);
 
-    public Worker(string page, string query, string cookie, string referer, string postData)
+    public Worker(string page, string query, string cookie, string referer, byte[] body, string contentType)
         : base(page, query, new StringWriter())
     {
         this.cookie = cookie;
         this.referer = referer;
-        body = postData == null ? null : Encoding.UTF8.GetBytes(postData);
+        this.body = body;
+        this.contentType = contentType;
         Response.Status = 200;
         Response.Body = new byte[0];
     }
@@ -225,7 +241,7 @@ public class Worker : SimpleWorkerRequest
         {
             case HeaderCookie: return cookie;
             case HeaderReferer: return referer;
-            case HeaderContentType: return body == null ? null : "application/x-www-form-urlencoded";
+            case HeaderContentType: return contentType;
             case HeaderContentLength: return body == null ? null : body.Length.ToString();
             default: return base.GetKnownRequestHeader(index);
         }

@@ -111,7 +111,7 @@ public class ProfileCommon : System.Web.Profile.ProfileBase {
 			base.SetPropertyValue("Favorites", value);
 		}
 	}
-	[SettingsAllowAnonymous(true)]
+	[SettingsSerializeAs(SettingsSerializeAs.String), SettingsAllowAnonymous(true)]
 	public virtual string Theme {
 		get {
 			return ((string)(base.GetPropertyValue("Theme")));
