@@ -11,7 +11,7 @@
         {
             int nonAlphanumeric = 0;
             foreach (char c in args.Password)
-                if (!char.IsLetterOrDigit(c))
+                if (!(c >= '0' && c <= '9' || c >= 'A' && c <= 'Z' || c >= 'a' && c <= 'z'))
                     nonAlphanumeric++;
             args.Cancel = args.Password.Length < Membership.MinRequiredPasswordLength
                 || nonAlphanumeric < Membership.MinRequiredNonAlphanumericCharacters;

@@ -20,8 +20,6 @@ namespace ims.web
         public override void Initialize(string name, NameValueCollection config)
         {
             ApplicationName = config["applicationName"] ?? "/";
-            config.Remove("applicationName");
-            config.Remove("connectionStringName");
             base.Initialize(name, config);
         }
 
