@@ -46,20 +46,25 @@ namespace ims.DAL
                 cols.Add(f.FieldName);
                 vals.Add(Records.ToDbValue(f, o.Data[f]));
             }
-            List<string> names = cols.ConvertAll(c => "[" + c + "]");
             if (o.ID == 0)
             {
                 o.Builder = user;
-                names.Add("Builder");
+                cols.Add("Builder");
                 vals.Add(user);
-                o.ID = Db.Insert("INSERT INTO [" + t.TableName + "] (" + string.Join(",", names) + ") VALUES ("
-                    + string.Join(",", names.ConvertAll(n => "@p" + names.IndexOf(n))) + ")", vals.ToArray());
             }
+            List<string> names = new List<string>(), parameters = new List<string>(), assignments = new List<string>();
+            for (int i = 0; i < cols.Count; i++)
+            {
+                names.Add("[" + cols[i] + "]");
+                parameters.Add("@p" + i);
+                assignments.Add(names[i] + "=" + parameters[i]);
+            }
+            if (o.ID == 0)
+                o.ID = Db.Insert("INSERT INTO [" + t.TableName + "] (" + string.Join(",", names) + ") VALUES (" + string.Join(",", parameters) + ")", vals.ToArray());
             else
             {
                 vals.Add(o.ID);
-                Db.Execute("UPDATE [" + t.TableName + "] SET " + string.Join(",", names.ConvertAll(n => n + "=@p" + names.IndexOf(n)))
-                    + " WHERE ID=@p" + names.Count, vals.ToArray());
+                Db.Execute("UPDATE [" + t.TableName + "] SET " + string.Join(",", assignments) + " WHERE ID=@p" + cols.Count, vals.ToArray());
             }
             Comm.LastUpdated = DateTime.Now;
             return o.ID;
@@ -293,20 +298,17 @@ namespace ims.DAL
         /// <summary>索引中符合筛选方案的记录；有排序设置时各模板内按其排列，否则保持原顺序</summary>
         public static List<ObjIndex> FilterIndexes(List<ObjIndex> indexes, List<Model.Filter> filters, SortSetting sort)
         {
-            List<ObjIndex> result = new List<ObjIndex>();
+            List<ObjIndex> sorted = new List<ObjIndex>();
             foreach (KeyValuePair<int, List<int>> g in Group(indexes))
             {
                 Model.Templet t = Templet.getTempletById(g.Key);
-                if (t == null)
-                    continue;
-                List<DataRow> rows = Records.Select(Records.Load(t, g.Value), t, filters, sort);
-                if (sort == null)
-                    rows.Sort((a, b) => g.Value.IndexOf((int)a["ID"]).CompareTo(g.Value.IndexOf((int)b["ID"])));
-                result.AddRange(ToIndexes(rows, t.ID));
+                if (t != null)
+                    sorted.AddRange(ToIndexes(Records.Select(Records.Load(t, g.Value), t, filters, sort), t.ID));
             }
-            if (sort == null)
-                result.Sort((a, b) => indexes.IndexOf(a).CompareTo(indexes.IndexOf(b)));
-            return result;
+            if (sort != null)
+                return sorted;
+            HashSet<ObjIndex> matched = new HashSet<ObjIndex>(sorted);
+            return (indexes ?? new List<ObjIndex>()).FindAll(matched.Remove);
         }
 
         /// <summary>记录的简要形式（主要标识）；按Iden或Name排序时按主要标识排列，否则保持索引顺序</summary>
