@@ -57,7 +57,7 @@ public class QueryTests
             List<ObjIndex> r;
             var f = Sales("浏览", out r);
             int tid = r[0].TempletID;
-            int dir = Db.Insert("INSERT INTO Dirs (DirName, ParentID) VALUES ('仓库', 0)");
+            int dir = RecordTests.NewDir("仓库", OperatePower.None);
             ims.DAL.ObjItem.RemoveToDir(tid, dir, r[1].RecordID + "," + r[3].RecordID);
             Filter big = new Filter { TempletID = tid, Name = "大单" };
             big.Filters.Add(Cond(f["数量"], CondOperator.大于, "15"));
@@ -286,7 +286,7 @@ public class QueryTests
             List<ObjIndex> r;
             Sales("单一", out r);
             int tid = r[0].TempletID;
-            int dir = Db.Insert("INSERT INTO Dirs (DirName, ParentID) VALUES ('文件柜', 0)");
+            int dir = RecordTests.NewDir("文件柜", OperatePower.None);
             Func<getData_setting, getData_setting> only = s =>
             {
                 HttpContext.Current.Session.Remove("CurObjIndexes");
@@ -313,9 +313,7 @@ public class QueryTests
             List<ObjIndex> r;
             var f = Sales("当前删除", out r);
             int tid = r[0].TempletID;
-            int dir = Db.Insert("INSERT INTO Dirs (DirName, ParentID) VALUES ('归档', 0)");
-            Db.Execute("INSERT INTO DirPowers (Role, DirID, Power) VALUES ('匿名用户', @p0, 2)", dir);
-            ims.DAL.Power.ClearPowerCache();
+            int dir = RecordTests.NewDir("归档", OperatePower.Add);
             ObjItem.GetObjIndexes(new getData_setting(GettingDataWay.FromObjIndexes, new List<ObjIndex> { r[0], r[1] }), true);
             ObjItem.RemoveToDir(tid, dir, false);
             Assert.Equal("1,2", Which(r, ims.DAL.ObjItem.getObjItems(dir, null, null)));

@@ -51,6 +51,16 @@ public class RecordTests
         return f;
     }
 
+    /// <summary>A directory; anonymous users get the power op on it (None: no row).</summary>
+    public static int NewDir(string name, OperatePower op)
+    {
+        int dir = Db.Insert("INSERT INTO Dirs (DirName, ParentID) VALUES (@p0, 0)", name);
+        if (op != OperatePower.None)
+            Db.Execute("INSERT INTO DirPowers (Role, DirID, Power) VALUES ('匿名用户', @p0, @p1)", dir, (int)op);
+        ims.DAL.Power.ClearPowerCache();
+        return dir;
+    }
+
     /// <summary>Saves a record of the AllTypes templet with the given text and number.</summary>
     public static ims.Model.ObjItem Save(Dictionary<string, ims.Model.Field> f, string text, double number, int dir = -1)
     {
@@ -197,9 +207,7 @@ public class RecordTests
         {
             var f = AllTypes("移动", OperatePower.Delete);
             int tid = f["文本"].TempletId;
-            int open = Db.Insert("INSERT INTO Dirs (DirName, ParentID) VALUES ('开放', 0)"), closed = Db.Insert("INSERT INTO Dirs (DirName, ParentID) VALUES ('封闭', 0)");
-            Db.Execute("INSERT INTO DirPowers (Role, DirID, Power) VALUES ('匿名用户', @p0, 2)", open);
-            ims.DAL.Power.ClearPowerCache();
+            int open = NewDir("开放", OperatePower.Add), closed = NewDir("封闭", OperatePower.None);
             ims.Model.ObjItem a = Save(f, "a", 1), b = Save(f, "b", 2), c = Save(f, "c", 3);
             Func<ims.Model.ObjItem, int> dirOf = o => ims.DAL.ObjItem.getObjItem(tid, o.ID, false).DirId;
 
@@ -248,9 +256,7 @@ public class RecordTests
         {
             var f = AllTypes("复制", OperatePower.Delete);
             int tid = f["文本"].TempletId;
-            int dir = Db.Insert("INSERT INTO Dirs (DirName, ParentID) VALUES ('复制到', 0)");
-            Db.Execute("INSERT INTO DirPowers (Role, DirID, Power) VALUES ('匿名用户', @p0, 2)", dir);
-            ims.DAL.Power.ClearPowerCache();
+            int dir = NewDir("复制到", OperatePower.Add);
             ims.Model.ObjItem a = Save(f, "报告", 1);
 
             Func<ims.Model.ObjItem, string> iden = o => ObjItem.getIdenString(o, true);
