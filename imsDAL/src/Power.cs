@@ -113,13 +113,14 @@ namespace ims.DAL
         {
             TempletPower result = new TempletPower();
             string user = funcs.getCurrentUserName();
-            if (getRolePower().SysAdmin || user != "" && user == Db.Scalar("SELECT Creator FROM Templets WHERE ID=@p0", tid) as string)
+            string[] roles = currentRoles();
+            if (combine(roles).SysAdmin || user != "" && user == Db.Scalar("SELECT Creator FROM Templets WHERE ID=@p0", tid) as string)
             {
                 result.MainPower = OperatePower.Edit;
                 return result;
             }
             List<int> hidden = null, readOnly = null;
-            foreach (string role in currentRoles())
+            foreach (string role in roles)
             {
                 TempletPower tp;
                 if (!getRoleData(role).Templets.TryGetValue(tid, out tp) || tp.MainPower == OperatePower.None)
@@ -142,10 +143,11 @@ namespace ims.DAL
         /// <summary>当前用户对目录的权限：系统管理员有全部权限，否则取各角色中最强者</summary>
         public static OperatePower getDirPower(int dirid)
         {
-            if (getRolePower().SysAdmin)
+            string[] roles = currentRoles();
+            if (combine(roles).SysAdmin)
                 return OperatePower.Edit;
             OperatePower result = OperatePower.None;
-            foreach (string role in currentRoles())
+            foreach (string role in roles)
             {
                 OperatePower op;
                 if (getRoleData(role).Dirs.TryGetValue(dirid, out op) && op > result)
