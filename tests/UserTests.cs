@@ -71,6 +71,7 @@ public class UserTests
             Assert.Equal("用户名不允许包含引号、逗号等特殊字符！", refusal("a，b", null, "pass!1", "o@example.com"));
             Assert.Equal("不允许使用的用户名！", refusal("匿名用户", null, "pass!1", "o@example.com"));
             Assert.Equal("用户名“dave”已被使用！", refusal("dave", null, "pass!1", "o@example.com"));
+            Assert.Equal("用户名“DAVE”已被使用！", refusal("DAVE", null, "pass!1", "o@example.com"));
             Assert.Equal("用户名“大卫”已被使用！", refusal("大卫", null, "pass!1", "o@example.com"));
             Assert.Equal("真实姓名“大卫”已被使用！", refusal("dave2", "大卫", "pass!1", "o@example.com"));
             Assert.Equal("真实姓名不允许包含引号、逗号等特殊字符！", refusal("dave2", "a<b", "pass!1", "o@example.com"));

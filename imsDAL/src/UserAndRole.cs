@@ -56,7 +56,7 @@ namespace ims.DAL
         /// <summary>name是否已被excludeUserName以外的用户用作用户名或真实姓名</summary>
         public static bool ExistName(string name, string excludeUserName)
         {
-            if (!string.Equals(name, excludeUserName, StringComparison.OrdinalIgnoreCase) && Membership.GetUser(name) != null)
+            if (!string.Equals(name, excludeUserName, StringComparison.OrdinalIgnoreCase) && Membership.GetAllUsers()[name] != null)
                 return true;
             return Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM UserExInfo WHERE RealName=@p0 AND UserName<>@p1",
                 name, excludeUserName ?? "")) > 0;
