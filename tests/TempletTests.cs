@@ -49,7 +49,22 @@ public class TempletTests
 
             int tid = Templet.addTemplet("合同'%", 0);
             Assert.Equal("合同", ims.DAL.Templet.getTempletById(tid).Name);
+            ims.Model.Field key = NewField(tid, "名称", DataType.文本), amount = NewField(tid, "金额", DataType.数字);
+            NewField(tid, "编号", DataType.自动编号);
+            Field.addField(new ims.Model.Field { Name = "上级金额", DataType = DataType.查询, Query = new Query { TempletTable = ims.DAL.Templet.getTempletById(tid).TableName, FieldName = amount.FieldName, KeyField = key.FieldName, TargetField = key.FieldName } }, tid, false);
+            Func<int, double, string> numberAndQuery = (templet, value) =>
+            {
+                List<ims.Model.Field> fs = ims.DAL.Field.getFields(templet, true, false);
+                ims.Model.ObjItem o = new ims.Model.ObjItem { TempletId = templet };
+                o.Data[fs[0]] = "甲";
+                o.Data[fs[1]] = value;
+                o = ims.DAL.ObjItem.getObjItem(templet, ims.DAL.ObjItem.saveObjItem(o), true);
+                return o.Data[fs[2]] + "/" + o.Data[fs[3]];
+            };
+            numberAndQuery(tid, 1000);
+            Assert.Equal("2/1000", numberAndQuery(tid, 1000));
             int copy1 = Templet.cloneTemplet(tid, "合同", 0), copy2 = Templet.cloneTemplet(tid, "合同", 0);
+            Assert.Equal("1/5", numberAndQuery(copy1, 5));
             Assert.Equal("合同 副本", ims.DAL.Templet.getTempletById(copy1).Name);
             Assert.Equal("合同 副本 副本", ims.DAL.Templet.getTempletById(copy2).Name);
             Templet.renameTemplet(copy1, "协议");
@@ -188,7 +203,7 @@ public class TempletTests
             UserTests.EnsureUser("sam", null, "系统管理员");
             int tid = ims.DAL.Templet.addTemplet("备份", "Backup", 0);
             ims.Model.Field name = NewField(tid, "名称", DataType.文本), pic = NewField(tid, "照片", DataType.图片), file = NewField(tid, "附件", DataType.文件);
-            ims.Model.Field query = new ims.Model.Field { Name = "查", DataType = DataType.查询, Query = new Query { TempletTable = "Backup", FieldName = name.FieldName } };
+            ims.Model.Field query = new ims.Model.Field { Name = "查", DataType = DataType.查询, Visible = false, Query = new Query { TempletTable = "Backup", FieldName = name.FieldName } };
             Field.addField(query, tid, false);
             ims.Model.ObjItem o = new ims.Model.ObjItem { TempletId = tid };
             o.Data[name] = "一";

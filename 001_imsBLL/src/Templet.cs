@@ -345,7 +345,7 @@ namespace ims.BLL
                 foreach (var tid in tids)
                 {
                     Model.Templet t = DAL.Templet.getTempletById(tid);
-                    var fields = DAL.Field.getFields(tid, false, false);
+                    var fields = DAL.Field.getFields(tid, true, false);
                     DataTable dt = DAL.Templet.getOriDataTable(tid);
                     datas.Add(new DataBackup(t, fields, dt));
 

@@ -54,10 +54,14 @@ namespace ims.DAL
             return tid;
         }
 
-        /// <summary>复制模板的设置与字段（不含记录）为名为name的新模板</summary>
+        /// <summary>
+        /// 复制模板的设置与字段（不含记录）为名为name的新模板：指向本模板数据表的查询、内部链接与自动完成
+        /// 改指新表，自动编号重新计数，筛选方案、条件格式、报表与保密条件属于新模板
+        /// </summary>
         public static int cloneTemplet(int tid, string name, int folderid)
         {
             Model.Templet src = getTempletById(tid);
+            string oldTable = src.TableName;
             int newId = addTemplet(name, src.TableName, folderid);
             Model.Templet t = getTempletById(newId);
             src.ID = newId;
@@ -66,10 +70,36 @@ namespace ims.DAL
             src.FolderID = folderid;
             foreach (Model.Filter f in src.Filters)
                 f.TempletID = newId;
+            foreach (Model.CondFormat cf in src.ViewSetting.CondFormats)
+                cf.Condition.TempletID = newId;
+            if (src.SecOptions != null && src.SecOptions.Condition != null)
+                src.SecOptions.Condition.TempletID = newId;
             if (src.ViewSetting.ReportSetting != null)
                 src.ViewSetting.ReportSetting.TempletID = newId;
             foreach (Model.Field f in Field.getFields(tid, true, false))
+            {
+                if (f.DataType == DataType.查询 && f.Query != null && f.Query.Value.TempletTable == oldTable)
+                {
+                    Query q = f.Query.Value;
+                    q.TempletTable = t.TableName;
+                    f.Query = q;
+                }
+                if (f.InnerLink != null && f.InnerLink.Value.TempletTable == oldTable)
+                {
+                    InnerLink il = f.InnerLink.Value;
+                    il.TempletTable = t.TableName;
+                    f.InnerLink = il;
+                }
+                if (f.AutoComplete != null && f.AutoComplete.Value.TempletTable == oldTable)
+                {
+                    AutoComplete ac = f.AutoComplete.Value;
+                    ac.TempletTable = t.TableName;
+                    f.AutoComplete = ac;
+                }
+                if (f.DataType == DataType.自动编号)
+                    f.ContentLen = -1;
                 Field.addField(f, newId, true);
+            }
             Update(src);
             return newId;
         }
