@@ -116,6 +116,7 @@ public class RecordTests
             ims.DAL.Templet.Update(t);
             Assert.Equal(new string('富', 50) + "…", ObjItem.getIdenString(o, false));
             Assert.Equal(o.ID.ToString(), ObjItem.getIdenString(o, false, false));
+            Assert.Equal(o.ID.ToString(), ObjItem.getIdenString(o.TempletId, o.ID, false, false));
         });
     }
 
@@ -286,6 +287,7 @@ public class RecordTests
             o.Data[f["数字"]] = 3.0;
             o.Data[f["正文"]] = "<b>" + new string('字', 300) + "</b>";
             o.Data[f["文件"]] = "合同.doc#s3.doc";
+            o.Data[f["超链接"]] = "example.com|例子";
             o.ID = ims.DAL.ObjItem.saveObjItem(o);
 
             string overview = ObjItem.getOverView(tid, o.ID, false);
@@ -298,6 +300,7 @@ public class RecordTests
             Assert.StartsWith("文本:标题一 ", description);
             Assert.Contains("文件:<a href=\"UploadFiles/SQLite/s3.doc\" target='_blank'>合同.doc</a> ", description);
             Assert.Contains("正文:" + new string('字', 50) + "… ", description);
+            Assert.Contains("超链接:例子 ", ObjItem.getDescription(ims.DAL.ObjItem.getObjItem(tid, o.ID, true), 200, false));
             Assert.DoesNotContain("<a", ObjItem.getDescription(ims.DAL.ObjItem.getObjItem(tid, o.ID, true), 200, false));
         });
     }
@@ -331,6 +334,7 @@ public class RecordTests
             Assert.Equal(new[] { "保密级别", "更新人", "更新时间", "ID" }, header.GetRange(header.Count - 4, 4).ToArray());
             Assert.Equal(new[] { "甲记录", "1.5" }, cells(doc, "//ss:Row[2]/ss:Cell").GetRange(0, 2).ToArray());
             Assert.Equal(b.ID.ToString(), cells(doc, "//ss:Row[3]/ss:Cell[last()]")[0]);
+            Assert.DoesNotMatch(@"<Data[^>]*>\s+</Data>", File.ReadAllText(plain.FullName));
 
             ims.DAL.ObjItem.Update(f["文件"], "合同.doc#s3.doc", a.ID);
             File.WriteAllText(HttpContext.Current.Server.MapPath("~/UploadFiles/SQLite/s3.doc"), "doc");
@@ -344,7 +348,9 @@ public class RecordTests
             }
 
             StringCollection hidden = new StringCollection { f["数字"].FieldName, "保密级别" };
-            using (Stream s = ExcelHelper.ToExcel(new List<ims.Model.ObjItem> { ims.DAL.ObjItem.getObjItem(tid, b.ID, true) }, hidden, "选中").OpenRead())
+            FileInfo selected = ExcelHelper.ToExcel(new List<ims.Model.ObjItem> { ims.DAL.ObjItem.getObjItem(tid, b.ID, true) }, hidden, "选中");
+            Assert.DoesNotMatch(@"<Data[^>]*>\s+</Data>", File.ReadAllText(selected.FullName));
+            using (Stream s = selected.OpenRead())
                 doc = load(s);
             header = cells(doc, "//ss:Row[1]/ss:Cell");
             Assert.DoesNotContain("数字", header);

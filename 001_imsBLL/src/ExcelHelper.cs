@@ -505,6 +505,8 @@ namespace ims.BLL
         private static XmlDocument GenerateExcelDoc()
         {
             XmlDocument xmldoc = new XmlDocument();
+            // Saved without indentation, so an empty cell's Data stays empty (Mono indents an empty text node).
+            xmldoc.PreserveWhitespace = true;
 
             //创建DECLARATION
             XmlNode xmldecl = xmldoc.CreateNode(XmlNodeType.XmlDeclaration, "", "");

@@ -51,7 +51,7 @@ namespace ims.BLL
         {
             ims.Model.ObjItem objItem = ims.DAL.ObjItem.getObjItem(tid, rid, true);
 
-            return getIdenString(objItem, clearTagIfEnEditor);
+            return getIdenString(objItem, masterIden, clearTagIfEnEditor);
         }
 
         /// <summary>
@@ -781,8 +781,8 @@ namespace ims.BLL
 
                     if (fld.DataType == DataType.超链接)
                     {
-                        curDes.Append(fld.Name + ":" + strTemp + " ");
                         strTemp = funcs.ClearHtmlTages(strTemp, false);
+                        curDes.Append(fld.Name + ":" + strTemp + " ");
                         charCount += funcs.CountCharsAsCHS(strTemp + fld.Name) + 1;
                     }
                     else
