@@ -137,6 +137,9 @@ public class WebTests
             ims.Model.Field linked = f["单选列表"];
             linked.InnerLink = new InnerLink { Target = InnerLinkTarget.Templet, TempletTable = ims.DAL.Templet.getTempletById(tid).TableName };
             Assert.Equal("<a href='view.aspx?fid=" + linked.ID + "&rid=7' title='链接到：『网页显示』' target='_self'>甲</a>", html("单选列表", "甲"));
+            linked.InnerLink = new InnerLink { Target = InnerLinkTarget.Templet, TempletTable = linked.InnerLink.Value.TempletTable, LogicOperators = new List<LogicOperator> { LogicOperator.And },
+                DynConditions = new List<DynCondition> { new DynCondition { SourceField = f["日期时间"].FieldName, Operator = CondOperator.小于 }, new DynCondition { SourceField = f["日期时间"].FieldName, Operator = CondOperator.大于 } } };
+            Assert.Equal("链接到：“日期时间”早于“甲”，并且“日期时间”晚于“甲”的『网页显示』", comm.getInnerLinkToolTip(linked, "甲", linked.InnerLink.Value));
             ims.DAL.Db.Execute("UPDATE TempletPowers SET HiddenFields=@p1 WHERE TempletID=@p0", tid, f["数字"].ID.ToString());
             ims.DAL.Power.ClearPowerCache();
             Assert.Equal("<div class='hideValue'>******</div>", html("数字", 1.0));

@@ -586,9 +586,9 @@ namespace ims.web
                             {
                                 switch (dc.Operator)
                                 {
-                                    case CondOperator.小于: op = "晚于"; break;
+                                    case CondOperator.小于: op = "早于"; break;
                                     case CondOperator.大于等于: op = "不早于"; break;
-                                    case CondOperator.大于: op = "早于"; break;
+                                    case CondOperator.大于: op = "晚于"; break;
                                     case CondOperator.小于等于: op = "不晚于";break;
                                 }
                             }
