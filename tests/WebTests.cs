@@ -46,6 +46,7 @@ public class WebTests
         try
         {
             Assert.Equal("/login.aspx?top=1", Web.Get("home.aspx").Header("Location"));
+            Assert.Equal("/login.aspx?top=1", Web.Get("home.aspx", null, null, "__VIEWSTATE=").Header("Location"));
             Assert.Equal("<html><head><title></title></head><body></body></html>", Web.Get("sidebar.aspx").Text);
             Assert.Equal(200, Web.Get("login.aspx").Status);
             Assert.Equal(200, Web.Get("prompt.aspx?msg=x").Status);
@@ -125,7 +126,7 @@ public class WebTests
             Assert.Equal("<b>", html("正文", "<b>"));
             Assert.Equal("1,234.6元", html("数字", 1234.56));
             Assert.Equal("2026-03-04", html("日期时间", new DateTime(2026, 3, 4)));
-            Assert.Equal("A、B", html("多选列表", "|A|B|"));
+            Assert.Equal("A、&lt;b&gt;", html("多选列表", "|A|<b>|"));
             Assert.Equal("<img src=\"images/true.gif\" />", html("是否", true));
             Assert.Contains("Thumb.ashx?src=s1.jpg", html("图片", "猫.jpg#s1.jpg"));
             Assert.Contains("down(\"s3.doc\",\"合同.doc\")", html("文件", "合同.doc#s3.doc"));

@@ -61,7 +61,7 @@ namespace ims.web {
 					double rate = hRate > wRate ? wRate : hRate;
 					int outHeight = Convert.ToInt32(outBmp.Height * rate);
 					int outWidth = Convert.ToInt32(outBmp.Width * rate);
-					outBmp = new Bitmap(outBmp, outWidth, outHeight);
+					using (Bitmap old = outBmp) outBmp = new Bitmap(old, outWidth, outHeight);
 					needresave = true;
 				}
 			}
@@ -69,7 +69,7 @@ namespace ims.web {
 			if (needresave) {
 				if (imgFormat == ImageFormat.Gif) {
 					var quantizer = new OctreeQuantizer(255, 8);
-					outBmp = (Bitmap)quantizer.Quantize(outBmp);
+					using (Bitmap old = outBmp) outBmp = (Bitmap)quantizer.Quantize(old);
 				}
 				outBmp.Save(destFileName, imgFormat);
 			} else

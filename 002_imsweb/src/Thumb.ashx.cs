@@ -67,73 +67,77 @@ namespace ims.web {
 				}
 				if (IsUnderFolder(sPictPath, sPictFolder) && File.Exists(sPictPath)) {
 					Bitmap myBitmap = new Bitmap(sPictPath);
-					bool resized = false;
-					if (myBitmap.Height > rule || myBitmap.Width > rule) {
-						if (rule > 0) {
-							double newWith, newHeight;
-							//如果宽大于高   
-							if (myBitmap.Width > myBitmap.Height) {
-								newWith = rule;
-								// The longer side becomes rule and the other side is scaled in
-								// proportion. For example, 800x600 with rule 100 gives 100 by
-								// (100/800*600+0.5)=75.5, truncated to 75.
-								newHeight = System.Convert.ToDouble(newWith / myBitmap.Width * myBitmap.Height + 0.5);
-							} else {
-								newHeight = rule;
-								newWith = System.Convert.ToDouble(newHeight / myBitmap.Height * myBitmap.Width + 0.5);
+					try {
+						bool resized = false;
+						if (myBitmap.Height > rule || myBitmap.Width > rule) {
+							if (rule > 0) {
+								double newWith, newHeight;
+								//如果宽大于高   
+								if (myBitmap.Width > myBitmap.Height) {
+									newWith = rule;
+									// The longer side becomes rule and the other side is scaled in
+									// proportion. For example, 800x600 with rule 100 gives 100 by
+									// (100/800*600+0.5)=75.5, truncated to 75.
+									newHeight = System.Convert.ToDouble(newWith / myBitmap.Width * myBitmap.Height + 0.5);
+								} else {
+									newHeight = rule;
+									newWith = System.Convert.ToDouble(newHeight / myBitmap.Height * myBitmap.Width + 0.5);
+								}
+								//使用GetThumbnailImage方法返回真实图片的指定大小的缩略图.   
+								Image newImage = myBitmap.GetThumbnailImage((int)newWith, (int)newHeight, null, new IntPtr());
+								myBitmap.Dispose();
+								myBitmap = new Bitmap(newImage); //to reset resolution;
+								newImage.Dispose();
+								resized = true;
 							}
-							//使用GetThumbnailImage方法返回真实图片的指定大小的缩略图.   
-							Image newImage = myBitmap.GetThumbnailImage((int)newWith, (int)newHeight, null, new IntPtr());
+						}
+
+						// A GIF or JPEG that needs no resizing is streamed as decoded. Nothing is
+						// written to the cache on this path.
+						if (!resized && (imgFormat == ImageFormat.Gif || imgFormat == ImageFormat.Jpeg)) {
+							myBitmap.Save(Response.OutputStream, imgFormat);
 							myBitmap.Dispose();
-							myBitmap = new Bitmap(newImage); //to reset resolution;
-							resized = true;
+							return;
 						}
-					}
 
-					// A GIF or JPEG that needs no resizing is streamed as decoded. Nothing is
-					// written to the cache on this path.
-					if (!resized && (imgFormat == ImageFormat.Gif || imgFormat == ImageFormat.Jpeg)) {
-						myBitmap.Save(Response.OutputStream, imgFormat);
-						myBitmap.Dispose();
-						return;
-					}
-
-					if (imgFormat == ImageFormat.Gif) {
-						OctreeQuantizer quantizer = new OctreeQuantizer(255, 8);
-						myBitmap = (Bitmap)quantizer.Quantize(myBitmap);
-						myBitmap.Save(Response.OutputStream, imgFormat);
-						if (fullsize) {
-							myBitmap.Save(fileName, imgFormat);
-						}
-					} else if (imgFormat == ImageFormat.Png) {
-						// The GDI+ PNG encoder needs a seekable stream, which the response stream
-						// is not, so the image is encoded into memory first.
-						MemoryStream ms = new MemoryStream();
-						try {
-							myBitmap.Save(ms, imgFormat);
-							ms.WriteTo(Response.OutputStream);
+						if (imgFormat == ImageFormat.Gif) {
+							OctreeQuantizer quantizer = new OctreeQuantizer(255, 8);
+							using (Bitmap old = myBitmap) myBitmap = (Bitmap)quantizer.Quantize(old);
+							myBitmap.Save(Response.OutputStream, imgFormat);
 							if (fullsize) {
 								myBitmap.Save(fileName, imgFormat);
 							}
-						} finally {
-							if (ms != null) {
-								((IDisposable)ms).Dispose();
+						} else if (imgFormat == ImageFormat.Png) {
+							// The GDI+ PNG encoder needs a seekable stream, which the response stream
+							// is not, so the image is encoded into memory first.
+							MemoryStream ms = new MemoryStream();
+							try {
+								myBitmap.Save(ms, imgFormat);
+								ms.WriteTo(Response.OutputStream);
+								if (fullsize) {
+									myBitmap.Save(fileName, imgFormat);
+								}
+							} finally {
+								if (ms != null) {
+									((IDisposable)ms).Dispose();
+								}
+							}
+						} else if (imgFormat == ImageFormat.Jpeg) {
+							if (ImageTool.IsCMYK(myBitmap))
+								myBitmap = ImageTool.ConvertCMYK(myBitmap);
+							ImageCodecInfo codecInfo = ImageTool.getCodecInfo(imgFormat);
+							System.Drawing.Imaging.EncoderParameters encoderParams = new System.Drawing.Imaging.EncoderParameters();
+							encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 100L);
+							myBitmap.Save(Response.OutputStream, codecInfo, encoderParams);
+							// Only rule 100 writes the cache file that the File.Exists check above
+							// serves on later requests.
+							if (fullsize) {	//原尺寸图片
+								myBitmap.Save(fileName, codecInfo, encoderParams);
 							}
 						}
-					} else if (imgFormat == ImageFormat.Jpeg) {
-						if (ImageTool.IsCMYK(myBitmap))
-							myBitmap = ImageTool.ConvertCMYK(myBitmap);
-						ImageCodecInfo codecInfo = ImageTool.getCodecInfo(imgFormat);
-						System.Drawing.Imaging.EncoderParameters encoderParams = new System.Drawing.Imaging.EncoderParameters();
-						encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 100L);
-						myBitmap.Save(Response.OutputStream, codecInfo, encoderParams);
-						// Only rule 100 writes the cache file that the File.Exists check above
-						// serves on later requests.
-						if (fullsize) {	//原尺寸图片
-							myBitmap.Save(fileName, codecInfo, encoderParams);
-						}
+					} finally {
+						myBitmap.Dispose();
 					}
-					myBitmap.Dispose();
 				} else {
 					Response.ContentType = "image/gif";
 					Response.TransmitFile(context.Server.MapPath("~/images/nopict.gif"));

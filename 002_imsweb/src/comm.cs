@@ -320,7 +320,7 @@ namespace ims.web
                                 }
                             }
                         }
-                        re = ((string)val).Trim('|').Replace('|', '、');
+                        re = HttpUtility.HtmlEncode(((string)val).Trim('|').Replace('|', '、'));
                         break;
                     case DataType.是否:
                         re = "<img src=\"" + ((bool)val ? "images/true.gif" : "images/false.gif") + "\" />";
@@ -1496,7 +1496,7 @@ namespace ims.web
                         vs = ph.Split('#');
                         if (vs.Length == 2)
                         {
-                            if (sb.Length > 0)
+                            if (sb.Length > "<span>".Length)
                             {
                                 sb.Append("&nbsp;");
                             }

@@ -25,23 +25,23 @@ namespace ims.web {
 		}
 
 		protected void Page_PreInit(object source, EventArgs e) {
-			if (!IsPostBack) {		//不是回发的时才重置权限
-				if (comm.Vars.DenyAnonymous && !this.Page.Request.IsAuthenticated) {
-					string pageName = System.IO.Path.GetFileNameWithoutExtension(HttpContext.Current.Request.Url.AbsolutePath);
-					if (!ims.Common.funcs.ArrayContains(comm.noAuthPages, pageName, StringComparer.OrdinalIgnoreCase)) {
-						// The sidebar and topbar pages get an empty page instead of a redirect to
-						// the login page.
-						if (string.Compare(pageName, "sidebar", true) == 0 || string.Compare(pageName, "topbar", true) == 0) {
-							Response.ContentType = "text/html";
-							Response.Write("<html><head><title></title></head><body></body></html>");
-							if (Response.IsClientConnected) {
-								Response.Flush();
-							}
-							Response.End();
-						} else
-							Response.Redirect("~/login.aspx?top=1");
-					}
+			if (comm.Vars.DenyAnonymous && !this.Page.Request.IsAuthenticated) {
+				string pageName = System.IO.Path.GetFileNameWithoutExtension(HttpContext.Current.Request.Url.AbsolutePath);
+				if (!ims.Common.funcs.ArrayContains(comm.noAuthPages, pageName, StringComparer.OrdinalIgnoreCase)) {
+					// The sidebar and topbar pages get an empty page instead of a redirect to
+					// the login page.
+					if (string.Compare(pageName, "sidebar", true) == 0 || string.Compare(pageName, "topbar", true) == 0) {
+						Response.ContentType = "text/html";
+						Response.Write("<html><head><title></title></head><body></body></html>");
+						if (Response.IsClientConnected) {
+							Response.Flush();
+						}
+						Response.End();
+					} else
+						Response.Redirect("~/login.aspx?top=1");
 				}
+			}
+			if (!IsPostBack) {		//不是回发的时才重置权限
 				// Cleared on every non-postback load, so nothing in this session entry outlives a
 				// fresh page visit.
 				HttpContext.Current.Session.Remove("oriDataTable");
