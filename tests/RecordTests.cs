@@ -283,7 +283,7 @@ public class RecordTests
             var f = AllTypes("概要", OperatePower.Read);
             int tid = f["文本"].TempletId;
             ims.Model.ObjItem o = new ims.Model.ObjItem { TempletId = tid };
-            o.Data[f["文本"]] = "标题一";
+            o.Data[f["文本"]] = "标题<一>";
             o.Data[f["数字"]] = 3.0;
             o.Data[f["正文"]] = "<b>" + new string('字', 300) + "</b>";
             o.Data[f["文件"]] = "合同.doc#s3.doc";
@@ -291,15 +291,16 @@ public class RecordTests
             o.ID = ims.DAL.ObjItem.saveObjItem(o);
 
             string overview = ObjItem.getOverView(tid, o.ID, false);
-            Assert.Equal("文本：标题一<br />数字：3.0元<br />文件：合同.doc<br />正文：" + new string('字', 100) + "…", overview);
+            Assert.Equal("文本：标题&lt;一&gt;<br />数字：3.0元<br />文件：合同.doc<br />正文：" + new string('字', 100) + "…", overview);
             Db.Execute("UPDATE TempletPowers SET HiddenFields=@p1 WHERE TempletID=@p0", tid, f["数字"].ID.ToString());
             ims.DAL.Power.ClearPowerCache();
             Assert.DoesNotContain("数字", ObjItem.getOverView(tid, o.ID, false));
 
             string description = ObjItem.getDescription(ims.DAL.ObjItem.getObjItem(tid, o.ID, true), 1000, true);
-            Assert.StartsWith("文本:标题一 ", description);
+            Assert.StartsWith("文本:标题&lt;一&gt; ", description);
             Assert.Contains("文件:<a href=\"UploadFiles/SQLite/s3.doc\" target='_blank'>合同.doc</a> ", description);
             Assert.Contains("正文:" + new string('字', 50) + "… ", description);
+            Assert.Contains("正文:" + new string('字', 50) + "… ", ObjItem.getDescription(ims.DAL.ObjItem.getObjItem(tid, o.ID, true), 200, true));
             Assert.Contains("超链接:例子 ", ObjItem.getDescription(ims.DAL.ObjItem.getObjItem(tid, o.ID, true), 200, false));
             Assert.DoesNotContain("<a", ObjItem.getDescription(ims.DAL.ObjItem.getObjItem(tid, o.ID, true), 200, false));
         });
@@ -335,6 +336,8 @@ public class RecordTests
             Assert.Equal(new[] { "甲记录", "1.5" }, cells(doc, "//ss:Row[2]/ss:Cell").GetRange(0, 2).ToArray());
             Assert.Equal(b.ID.ToString(), cells(doc, "//ss:Row[3]/ss:Cell[last()]")[0]);
             Assert.DoesNotMatch(@"<Data[^>]*>\s+</Data>", File.ReadAllText(plain.FullName));
+            using (Stream s = ExcelHelper.ToExcel(TempletTests.NewTemplet("空表", 0)).OpenRead())
+                Assert.Equal(new[] { "保密级别", "更新人", "更新时间", "ID" }, cells(load(s), "//ss:Worksheet[@ss:Name='空表']/ss:Table/ss:Row/ss:Cell").ToArray());
 
             ims.DAL.ObjItem.Update(f["文件"], "合同.doc#s3.doc", a.ID);
             File.WriteAllText(HttpContext.Current.Server.MapPath("~/UploadFiles/SQLite/s3.doc"), "doc");
@@ -348,6 +351,9 @@ public class RecordTests
             }
 
             StringCollection hidden = new StringCollection { f["数字"].FieldName, "保密级别" };
+            ims.Model.Templet t = ims.DAL.Templet.getTempletById(tid);
+            t.Name = "导出:选中";
+            ims.DAL.Templet.Update(t);
             FileInfo selected = ExcelHelper.ToExcel(new List<ims.Model.ObjItem> { ims.DAL.ObjItem.getObjItem(tid, b.ID, true) }, hidden, "选中");
             Assert.DoesNotMatch(@"<Data[^>]*>\s+</Data>", File.ReadAllText(selected.FullName));
             using (Stream s = selected.OpenRead())
@@ -355,7 +361,7 @@ public class RecordTests
             header = cells(doc, "//ss:Row[1]/ss:Cell");
             Assert.DoesNotContain("数字", header);
             Assert.DoesNotContain("保密级别", header);
-            Assert.Equal("乙记录", cells(doc, "//ss:Row[2]/ss:Cell")[0]);
+            Assert.Equal("乙记录", cells(doc, "//ss:Worksheet[@ss:Name='导出_选中']/ss:Table/ss:Row[2]/ss:Cell")[0]);
 
             using (Stream s = ExcelHelper.MakeExcelTemplet(tid).OpenRead())
                 doc = load(s);

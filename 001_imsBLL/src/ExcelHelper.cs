@@ -37,8 +37,8 @@ namespace ims.BLL
             // A sheet holds 65,536 rows in the old Excel row limit, and one row goes to the
             // header. With 100,000 records, loops = ceil(100000 / 65535) = 2.
             int maxRecords = 65535;
-            // With zero records, loops is 0 and the workbook gets no Worksheet element at all.
-            int loops = (int)Math.Ceiling((double)table.Rows.Count / maxRecords);
+            // With zero records there is still one sheet, holding the header row alone.
+            int loops = Math.Max(1, (int)Math.Ceiling((double)table.Rows.Count / maxRecords));
             string xlsPath = HttpContext.Current.Server.MapPath("~/App_Data") + "\\Temp\\" + name + ".xls";
 
             List<KeyValuePair<bool, string>> fileNames = new List<KeyValuePair<bool,string>>(16);//记录所有附件、图片的名称
@@ -217,7 +217,7 @@ namespace ims.BLL
                     int colWidth;
 
                     XmlElement xmlst = xmldoc.CreateElement("Worksheet");
-                    xmlst.SetAttribute("Name", urnSheet, templet.Name + (loops > 1 ? "(" + (i + 1) + ")" : ""));
+                    xmlst.SetAttribute("Name", urnSheet, Regex.Replace(funcs.SpecificCharsProcess(templet.Name, funcs.SpecificCharsClass.All, funcs.SpecificCharsProcessMode.Replace), @"：|:", " ") + (loops > 1 ? "(" + (i + 1) + ")" : ""));
                     xmlwb.AppendChild(xmlst);
 
                     XmlElement xmltb = xmldoc.CreateElement("Table");

@@ -654,6 +654,8 @@ namespace ims.BLL
 
                     if (isLongStr)
                         overView.Append(fld.Name + "：" + funcs.TrimStr(funcs.ClearHtmlTages(field, false), 100) + "<br />");
+                    else if (fld.DataType == DataType.文本 && !fld.EnEditor)
+                        overView.Append(fld.Name + "：" + HttpUtility.HtmlEncode(funcs.TrimStr(field, 100)) + "<br />");
                     else
                         overView.Append(fld.Name + "：" + (fld.DataType == DataType.文本 && fld.EnEditor ? field : funcs.TrimStr(field, 100)) + "<br />");
                 }
@@ -714,7 +716,7 @@ namespace ims.BLL
                         //则进行截取。
                         if (charCount + strLen > count || strLen > 50)
                         {
-                            int subLen = Math.Min(count - charCount - strLen, 50);
+                            int subLen = Math.Min(count - charCount - funcs.CountCharsAsCHS(fld.Name), 50);
 
                             if (subLen > 0)
                             {
@@ -766,7 +768,7 @@ namespace ims.BLL
                             break;
 
                         strTemp = funcs.TrimStr(strTemp, subLen);
-                        curDes.Append(fld.Name + ":" + strTemp + " ");
+                        curDes.Append(fld.Name + ":" + (fld.DataType == DataType.文本 ? HttpUtility.HtmlEncode(strTemp) : strTemp) + " ");
                         charCount += funcs.CountCharsAsCHS(strTemp + fld.Name) + 1;
                     }
                 }

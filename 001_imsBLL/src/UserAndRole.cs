@@ -154,8 +154,8 @@ namespace ims.BLL
 
             CreateUser(UserName, RealName, unitid, PassWord, Sex, Address, Zip, Phone, Question, Answer, Email, false);
             // CreateUser has already added the default role if it exists; an explicit Role is
-            // added on top of it.
-            if (!string.IsNullOrEmpty(Role))
+            // added on top of it unless it is that role.
+            if (!string.IsNullOrEmpty(Role) && !Roles.IsUserInRole(UserName, Role))
             {
                 Roles.AddUserToRole(UserName, Role);
             }
