@@ -96,7 +96,6 @@ namespace ims.web {
 						// written to the cache on this path.
 						if (!resized && (imgFormat == ImageFormat.Gif || imgFormat == ImageFormat.Jpeg)) {
 							myBitmap.Save(Response.OutputStream, imgFormat);
-							myBitmap.Dispose();
 							return;
 						}
 
