@@ -13,7 +13,7 @@ using ims.Model;
 using Xunit;
 using Db = ims.DAL.Db;
 
-/// <summary>Templets, fields and folders (001_imsBLL/src/Templet.cs on ims.DAL).</summary>
+/// <summary>Templets, fields and folders (imsBLL/src/Templet.cs on ims.DAL).</summary>
 public class TempletTests
 {
     /// <summary>Gives role the power op on templet tid.</summary>

@@ -8,7 +8,7 @@ using Xunit;
 using Db = ims.DAL.Db;
 using Power = ims.DAL.Power;
 
-/// <summary>Users, roles, units and powers (001_imsBLL/src/UserAndRole.cs on ims.DAL).</summary>
+/// <summary>Users, roles, units and powers (imsBLL/src/UserAndRole.cs on ims.DAL).</summary>
 public class UserTests
 {
     /// <summary>Makes the user (password "pass!1", e-mail name@example.com) unless it exists.</summary>

@@ -41,7 +41,7 @@ public static class Web
         string src = bin;
         while (!File.Exists(Path.Combine(src, "ims.sln")))
             src = Path.GetDirectoryName(src);
-        src = Path.Combine(src, "002_imsweb");
+        src = Path.Combine(src, "imsweb");
         Root = Path.Combine(Path.GetTempPath(), "ims-test-" + Guid.NewGuid().ToString("N"));
         foreach (string file in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
         {
