@@ -71,20 +71,20 @@ namespace ims.web {
 						bool resized = false;
 						if (myBitmap.Height > rule || myBitmap.Width > rule) {
 							if (rule > 0) {
-								double newWith, newHeight;
+								double newWidth, newHeight;
 								//如果宽大于高   
 								if (myBitmap.Width > myBitmap.Height) {
-									newWith = rule;
+									newWidth = rule;
 									// The longer side becomes rule and the other side is scaled in
 									// proportion. For example, 800x600 with rule 100 gives 100 by
 									// (100/800*600+0.5)=75.5, truncated to 75.
-									newHeight = System.Convert.ToDouble(newWith / myBitmap.Width * myBitmap.Height + 0.5);
+									newHeight = newWidth / myBitmap.Width * myBitmap.Height + 0.5;
 								} else {
 									newHeight = rule;
-									newWith = System.Convert.ToDouble(newHeight / myBitmap.Height * myBitmap.Width + 0.5);
+									newWidth = newHeight / myBitmap.Height * myBitmap.Width + 0.5;
 								}
 								//使用GetThumbnailImage方法返回真实图片的指定大小的缩略图.   
-								Image newImage = myBitmap.GetThumbnailImage((int)newWith, (int)newHeight, null, new IntPtr());
+								Image newImage = myBitmap.GetThumbnailImage((int)newWidth, (int)newHeight, null, new IntPtr());
 								myBitmap.Dispose();
 								myBitmap = new Bitmap(newImage); //to reset resolution;
 								newImage.Dispose();
@@ -109,16 +109,11 @@ namespace ims.web {
 						} else if (imgFormat == ImageFormat.Png) {
 							// The GDI+ PNG encoder needs a seekable stream, which the response stream
 							// is not, so the image is encoded into memory first.
-							MemoryStream ms = new MemoryStream();
-							try {
+							using (MemoryStream ms = new MemoryStream()) {
 								myBitmap.Save(ms, imgFormat);
 								ms.WriteTo(Response.OutputStream);
 								if (fullsize) {
 									myBitmap.Save(fileName, imgFormat);
-								}
-							} finally {
-								if (ms != null) {
-									((IDisposable)ms).Dispose();
 								}
 							}
 						} else if (imgFormat == ImageFormat.Jpeg) {
