@@ -67,7 +67,7 @@ namespace ims.BLL
                     colNames.Add(f.Name);
                     XmlElement xmlcol = xmldoc.CreateElement("Column");
                     xmlcol.SetAttribute("AutoFitWidth", urnSheet, "1");
-                    // Attachment and Picture columns get a fixed width of 155 here, so their
+                    // 文件 and 图片 columns get a fixed width of 155 here, so their
                     // getMinWidth value of 120 matters only for the blank import sheet.
                     if (f.DataType == DataType.图片 || f.DataType == DataType.文件)
                         xmlcol.SetAttribute("Width", urnSheet, "155");
@@ -80,7 +80,7 @@ namespace ims.BLL
                         xmlcol.SetAttribute("Width", urnSheet, ((int)(colWidth / 1.33 + 4)).ToString());
                     }
 
-                    // && binds tighter than ||. So a Char field is left-aligned only when it uses
+                    // && binds tighter than ||. So a 文本 field is left-aligned only when it uses
                     // the editor or is longer than 12, while the other listed types always are.
                     if (f.DataType == DataType.文本 && (f.EnEditor || f.ContentLen > 12) ||
                         f.DataType == DataType.特殊文本 || f.DataType == DataType.多选列表 || f.DataType == DataType.文件 || f.DataType == DataType.图片)
@@ -420,7 +420,7 @@ namespace ims.BLL
         }
 
         /// <summary>
-        /// This builds a blank import sheet with a single header row. Dynamic, Spread and Formula
+        /// This builds a blank import sheet with a single header row. Dynamic, 自动编号 and 变量
         /// fields are removed, and only 保密级别 is added as a system column.
         /// </summary>
         public static FileInfo MakeExcelTemplet(int tid)
@@ -595,7 +595,7 @@ namespace ims.BLL
         }
 
         /// <summary>
-        /// This returns the linked file names only for Attachment or Picture cells with at least
+        /// This returns the linked file names only for 文件 or 图片 cells with at least
         /// one valid entry, and null in every other case. DBNull or null gives an empty String
         /// cell.
         /// </summary>
@@ -690,7 +690,7 @@ namespace ims.BLL
                             strValue = (string)value;
                         break;
                     case DataType.属性:
-                        // For Select fields, Argument names the base attribute being shown.
+                        // For 属性 fields, Argument names the base attribute being shown.
                         switch ((BaseAttribute)f.Argument)
                         {
                             case BaseAttribute.息录时间:
@@ -735,7 +735,7 @@ namespace ims.BLL
 
         /// <summary>
         /// This sets the minimum widths before the "/ 1.33 + 4" conversion: Boolean 16, Day 60,
-        /// Second 116, any other date type 104, long Char 135, Ole, Attachment or Picture 120, and
+        /// Second 116, any other date type 104, long 文本 135, 特殊文本, 文件 or 图片 120, and
         /// everything else 66.
         /// </summary>
         private static int getMinWidth(ims.Model.Field f)

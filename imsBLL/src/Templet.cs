@@ -243,7 +243,7 @@ namespace ims.BLL
 
         #region ***模板外观相关***
         /// <summary>
-        /// Only fields with PreView set, a MyBlob data type and read permission are candidates.
+        /// Only fields with PreView set, the 图片 data type and read permission are candidates.
         /// Among several, the lowest RowIndex_Design wins, with ties going to the lowest ID; none
         /// gives null.
         /// </summary>
@@ -457,7 +457,7 @@ namespace ims.BLL
                     f.Argument = System.Data.DbType.Double;//5.0版后已弃用v5i_MyNumber字段的Argument设定，故此修改默认值否则后面AddField时报错
 
 
-                // When restoring, the stored ContentLen of Symbol fields is kept; otherwise it is
+                // When restoring, the stored ContentLen of 自动编号 fields is kept; otherwise it is
                 // reset to -1.
                 if (f.DataType == DataType.自动编号 && !forRestore)
                     f.ContentLen = -1;

@@ -24,7 +24,7 @@ namespace ims.web
             Model.RolePower rp = DAL.Power.getRolePower();
             RolePower = rp;
             // Counts as data admin when a system admin or when at least one templet grants
-            // ViewData; template admin also accepts the create-templet right.
+            // Read; template admin also accepts the create-templet right.
             DataAdmin = rp.SysAdmin || BLL.Templet.getTemplets(Model.OperatePower.Read).Count > 0;
             TempletAdmin = rp.SysAdmin || rp.EnCreatTemplet || BLL.Templet.getTemplets(Model.OperatePower.Edit).Count > 0;
             AllowPopHelper = ((Model.PopHelper)(HttpContext.Current.Profile.GetPropertyValue("PopHelper"))).Enabled;
