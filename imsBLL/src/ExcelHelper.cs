@@ -357,10 +357,9 @@ namespace ims.BLL
                     // The level is set after the directory entry, so it applies to the spreadsheet
                     // and the files. Level 1 favours speed over size.
                     zipStream.SetLevel(1);
-                    FileStream fileStream = null;
                     ICSharpCode.SharpZipLib.Checksum.Crc32 crc32 = new ICSharpCode.SharpZipLib.Checksum.Crc32();
 
-                    fileStream = File.OpenRead(xlsPath);
+                    FileStream fileStream = File.OpenRead(xlsPath);
                     Byte[] buffer = new Byte[fileStream.Length];
                     fileStream.Read(buffer, 0, buffer.Length);
                     entry = new ICSharpCode.SharpZipLib.Zip.ZipEntry("Excel/" + Path.GetFileName(xlsPath));
@@ -625,8 +624,7 @@ namespace ims.BLL
                         else if (dbType == System.Data.DbType.DateTime)
                         {
                             strType = "DateTime";
-                            DateTime dt = (DateTime)value;
-                            strValue = dt.ToString("yyyy-MM-ddTHH:mm:ss");
+                            strValue = ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss");
                         }
                         else if (dbType == System.Data.DbType.Boolean)
                             strValue = (bool)value ? "是" : "否";
@@ -635,8 +633,7 @@ namespace ims.BLL
                         break;
                     case DataType.日期时间:
                         strType = "DateTime";
-                        DateTime dtVal = (DateTime)value;
-                        strValue = dtVal.ToString("yyyy-MM-ddTHH:mm:ss");
+                        strValue = ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss");
                         break;
                     case DataType.多选列表:
                         // For example, "|A|B|" becomes "A、B".
@@ -683,8 +680,7 @@ namespace ims.BLL
                         if (value is DateTime)
                         {
                             strType = "DateTime";
-                            DateTime dtVal2 = (DateTime)value;
-                            strValue = dtVal2.ToString("yyyy-MM-ddTHH:mm:ss");
+                            strValue = ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss");
                         }
                         else
                             strValue = (string)value;

@@ -165,8 +165,6 @@ namespace ims.BLL
                         return "是";
                 case DataType.图片:
                 case DataType.文件:
-                    valueString = new StringBuilder();
-
                     foreach (string s in funcs.SplitStringAsList((string)value, new char[] { '|' }, false))
                     {
                         string pDesc = s.Split('#')[0];
@@ -180,8 +178,7 @@ namespace ims.BLL
                     return getValueString(Field.MergeQuerySource(f), value);
                 case DataType.超链接:
                     string[] values = ((string)value).Split('|');
-                    string srcFld = values[0];
-                    string linkFile = srcFld;
+                    string linkFile = values[0];
                     if (!Regex.IsMatch(linkFile, @"^(\w{3,}://)"))
                         linkFile = "http://" + linkFile;
 

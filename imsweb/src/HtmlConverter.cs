@@ -16,10 +16,8 @@ namespace ims.web {
 	/// the constructor is also the render width for PDF and image output.
 	/// </summary>
 	public class HtmlConverter {
-		private Bitmap bitmap;
 		private string html;
 		bool pdfSelectable;
-		int w, h;
 		int pageWidth;
 
 		/// <summary>
@@ -49,8 +47,7 @@ namespace ims.web {
 				pdfConverter.PdfDocumentOptions.PdfPageOrientation = PDFPageOrientation.Landscape;
 			pdfConverter.PdfDocumentOptions.GenerateSelectablePdf = pdfSelectable;
 
-			byte[] outPdfBuffer = pdfConverter.GetPdfBytesFromHtmlString(html);
-			return outPdfBuffer;
+			return pdfConverter.GetPdfBytesFromHtmlString(html);
 		}
 
 		/// <summary>
@@ -199,10 +196,8 @@ namespace ims.web {
 			char[] chars = s.ToCharArray();
 			StringBuilder builder = new StringBuilder();
 			for (int i = 0; i < chars.Length; i++) {
-				bool needToEncode = NeedToEncode(chars[i]);
-				if (needToEncode) {
-					string encodedString = ToHexString(chars[i]);
-					builder.Append(encodedString);
+				if (NeedToEncode(chars[i])) {
+					builder.Append(ToHexString(chars[i]));
 				} else {
 					builder.Append(chars[i]);
 				}
@@ -213,7 +208,7 @@ namespace ims.web {
 			string sReserved = "$-_.+!*'(),@=&";
 			// Every non-ASCII character is encoded, so IsLetterOrDigit below only ever decides for
 			// ASCII characters.
-			if ((int)chr > 127) {
+			if (chr > 127) {
 				return true;
 			}
 

@@ -69,7 +69,7 @@ namespace ims.web {
 			if (needresave) {
 				if (imgFormat == ImageFormat.Gif) {
 					var quantizer = new OctreeQuantizer(255, 8);
-					using (Bitmap old = outBmp) outBmp = (Bitmap)quantizer.Quantize(old);
+					using (Bitmap old = outBmp) outBmp = quantizer.Quantize(old);
 				}
 				outBmp.Save(destFileName, imgFormat);
 			} else

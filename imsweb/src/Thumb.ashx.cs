@@ -56,8 +56,8 @@ namespace ims.web {
 			if (fullsize && File.Exists(fileName)) {
 				Response.TransmitFile(fileName);	//读取事先做好的原尺寸图片
 			} else {
-				string sPictPath = null;
-				string sPictFolder = null;
+				string sPictPath;
+				string sPictFolder;
 				if (context.Request["temp"] == "1") {
 					sPictFolder = context.Server.MapPath("~/Temp/");
 					sPictPath = context.Server.MapPath("~/Temp/" + pictname);
@@ -101,7 +101,7 @@ namespace ims.web {
 
 						if (imgFormat == ImageFormat.Gif) {
 							OctreeQuantizer quantizer = new OctreeQuantizer(255, 8);
-							using (Bitmap old = myBitmap) myBitmap = (Bitmap)quantizer.Quantize(old);
+							using (Bitmap old = myBitmap) myBitmap = quantizer.Quantize(old);
 							myBitmap.Save(Response.OutputStream, imgFormat);
 							if (fullsize) {
 								myBitmap.Save(fileName, imgFormat);

@@ -201,7 +201,7 @@ namespace ims.web
         /// <returns>返回页数</returns>
         public static int getPageCount(int itemsCount, int pageSize)
         {
-            return (int)Math.Ceiling((double)itemsCount / (double)pageSize);
+            return (int)Math.Ceiling((double)itemsCount / pageSize);
         }
 
         /// <summary>
@@ -237,7 +237,6 @@ namespace ims.web
                             double temp;
                             try
                             {
-                                ims.Model.Templet t = ims.DAL.Templet.getTempletById(f.TempletId);
                                 temp = Convert.ToDouble(val);
                                 re = ims.BLL.Comm.getDoubleTxt(temp, f.NumberFormat, true);
                             }
@@ -668,7 +667,7 @@ namespace ims.web
                 b.Serialize(ms, obj);
                 ms.Position = 0;
                 byte[] bBuffer = new byte[ms.Length];
-                ms.Read(bBuffer, 0, (int)bBuffer.Length);
+                ms.Read(bBuffer, 0, bBuffer.Length);
                 hr.BinaryWrite(bBuffer);
             }
             hr.End();
@@ -1336,7 +1335,7 @@ namespace ims.web
                 }
                 switch (vn)
                 {
-                    case "TID": int rid = objItem.TempletId; return rid.ToString();
+                    case "TID": return objItem.TempletId.ToString();
                     case "ID": return objItem.ID.ToString();
                     case "BuildBy": return objItem.Builder;
                     case "ModifiedAt": return ims.BLL.Comm.getDateTimeString(objItem.LastModified, DateTimeType.Minute);
