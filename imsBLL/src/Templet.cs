@@ -29,9 +29,7 @@ namespace ims.BLL
 
             name = checkName(name);
 
-            int tid = ims.DAL.Templet.addTemplet(name, null, folderid);
-
-            return tid;
+            return ims.DAL.Templet.addTemplet(name, null, folderid);
         }
         public static int cloneTemplet(int tid, string templetName, int folderid)
         {
@@ -45,9 +43,7 @@ namespace ims.BLL
             while (ims.DAL.Templet.ExistTempletName(templetName))
                 templetName += " 副本";
 
-            int newId = ims.DAL.Templet.cloneTemplet(tid, templetName, folderid);
-
-            return newId;
+            return ims.DAL.Templet.cloneTemplet(tid, templetName, folderid);
         }
         /// <summary>
         /// Quotes and wildcards are removed before the empty check, so a name made only of those
@@ -167,15 +163,15 @@ namespace ims.BLL
         private static void SortTemplets(List<Model.Templet> oriList, List<Model.Templet> newList, int folderid)
         {
             var sortSetting = Templet.getTempletSort(folderid, (TempletOrders)HttpContext.Current.Profile.GetPropertyValue("TempletOrders"));
-            var theL = oriList.FindAll(t => t.FolderID == folderid);
-            if (theL.Count > 1)
+            var folderTemplets = oriList.FindAll(t => t.FolderID == folderid);
+            if (folderTemplets.Count > 1)
             {
                 // Descending order is obtained by negating each comparison.
-                int intDirect = sortSetting.SortDirection == SortDirection.Ascending ? 1 : -1;
+                int direction = sortSetting.SortDirection == SortDirection.Ascending ? 1 : -1;
                 if (sortSetting.According == SortAccording.Id)
-                    theL.Sort((x, y) => x.ID.CompareTo(y.ID) * intDirect);
+                    folderTemplets.Sort((x, y) => x.ID.CompareTo(y.ID) * direction);
                 else if (sortSetting.According == SortAccording.Name)
-                    theL.Sort((x, y) => x.Name.CompareTo(y.Name) * intDirect);
+                    folderTemplets.Sort((x, y) => x.Name.CompareTo(y.Name) * direction);
                 else if (sortSetting.According == SortAccording.UserDefined)
                 {
                     string orders = sortSetting.SortExpression;
@@ -189,7 +185,7 @@ namespace ims.BLL
                         // whole ID. For example, "3,11,1" becomes ",3,11,1,", and ID 1 is found at
                         // the last entry, not inside 11.
                         orders = "," + orders + ",";
-                        theL.Sort(delegate(Model.Templet x, Model.Templet y)
+                        folderTemplets.Sort(delegate(Model.Templet x, Model.Templet y)
                         {
                             // Listed IDs keep their order in the expression and come before
                             // unlisted ones. Unlisted ones fall back to ascending ID, and the
@@ -213,15 +209,15 @@ namespace ims.BLL
                         });
                     }
                     else
-                        theL.Sort((x, y) => x.ID.CompareTo(y.ID));
+                        folderTemplets.Sort((x, y) => x.ID.CompareTo(y.ID));
                 }
                 else
                     throw new Exception("暂不支持的文件夹排序方式！");
 
-                newList.AddRange(theL);
+                newList.AddRange(folderTemplets);
             }
-            else if (theL.Count == 1)
-                newList.Add(theL[0]);
+            else if (folderTemplets.Count == 1)
+                newList.Add(folderTemplets[0]);
 
             List<TempletFolder> folders = DAL.Templet.getSubDirs(folderid, sortSetting);
             foreach (var folder in folders)

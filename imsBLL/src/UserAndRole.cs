@@ -49,7 +49,7 @@ namespace ims.BLL
             }
             else
             {
-                string err = "";
+                string err;
                 switch (status)
                 {
                     case MembershipCreateStatus.InvalidUserName:
@@ -325,15 +325,14 @@ namespace ims.BLL
             // changed.
             if (DAL.Power.getRolePowerForUser(user).SysAdmin)
             {
-                bool lost = false;
+                bool adminRemains = false;
                 foreach (string r in selectedRoles)
                 {
                     if (DAL.Power.getRolePower(r).SysAdmin)
-                    { lost = true; break; }
+                    { adminRemains = true; break; }
                 }
-                if (!lost)
+                if (!adminRemains)
                 {
-                    lost = false;
                     foreach (string r1 in Roles.GetAllRoles())
                     {
                         if (DAL.Power.getRolePower(r1).SysAdmin)
@@ -345,12 +344,12 @@ namespace ims.BLL
                                 // remains; a role whose only member is this user does not count.
                                 if (us.Length > 1 || us[0] != user)
                                 {
-                                    lost = true; break;
+                                    adminRemains = true; break;
                                 }
                             }
                         }
                     }
-                    if (!lost)
+                    if (!adminRemains)
                     {
                         throw new Exception("该用户是当前唯一的具有系统管理权的用户，不允许将其从具有系统管理权限的角色中移除!");
                     }
