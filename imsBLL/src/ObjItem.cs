@@ -621,7 +621,7 @@ namespace ims.BLL
         public static string getOverView(ims.Model.ObjItem objItem, bool showBlankField)
         {
             StringBuilder overView = new StringBuilder();
-            string field;
+            string valueText;
 
             TempletPower tPower = ims.DAL.Power.getTempletPower(objItem.TempletId);
 
@@ -634,27 +634,27 @@ namespace ims.BLL
 
             foreach (ims.Model.Field fld in fields)
             {
-                field = getValueString(fld, objItem.Data[fld]).Trim();
-                if (!string.IsNullOrEmpty(field) || showBlankField)
+                valueText = getValueString(fld, objItem.Data[fld]).Trim();
+                if (!string.IsNullOrEmpty(valueText) || showBlankField)
                 {
                     bool isLongStr = fld.DataType == DataType.文本 
                         && fld.EnEditor
-                        && field.Length > 200;
+                        && valueText.Length > 200;
 
                     if (!isLongStr && fld.DataType == DataType.查询)
                     {
                         ims.Model.Field f = ims.DAL.Field.getQuerySrcField(fld.Query.Value);
                         isLongStr = f.DataType == DataType.文本
                             && f.EnEditor
-                            && field.Length > 200;
+                            && valueText.Length > 200;
                     }
 
                     if (isLongStr)
-                        overView.Append(fld.Name + "：" + funcs.TrimStr(funcs.ClearHtmlTages(field, false), 100) + "<br />");
+                        overView.Append(fld.Name + "：" + funcs.TrimStr(funcs.ClearHtmlTages(valueText, false), 100) + "<br />");
                     else if (fld.DataType == DataType.文本 && !fld.EnEditor)
-                        overView.Append(fld.Name + "：" + HttpUtility.HtmlEncode(funcs.TrimStr(field, 100)) + "<br />");
+                        overView.Append(fld.Name + "：" + HttpUtility.HtmlEncode(funcs.TrimStr(valueText, 100)) + "<br />");
                     else
-                        overView.Append(fld.Name + "：" + (fld.DataType == DataType.文本 && fld.EnEditor ? field : funcs.TrimStr(field, 100)) + "<br />");
+                        overView.Append(fld.Name + "：" + (fld.DataType == DataType.文本 && fld.EnEditor ? valueText : funcs.TrimStr(valueText, 100)) + "<br />");
                 }
             }
             return funcs.TrimEnd(overView.ToString(),"<br />");
